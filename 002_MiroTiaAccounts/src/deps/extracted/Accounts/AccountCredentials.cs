@@ -1,0 +1,4 @@
+namespace MiroTia.Accounts
+{
+    public sealed record AccountCredentials(string Email, string Password, string? PhoneNumber = null, bool RememberMe = false);
+}

@@ -1,0 +1,14 @@
+using System.Net.NetworkInformation;
+using MiroTia.Application;
+using MiroTia.Diagnostics;
+
+namespace MiroTia.Platform.Windows;
+
+internal sealed record ServiceTunCounters(
+    string InterfaceId,
+    long BytesIn,
+    long BytesOut,
+    long PacketsIn,
+    long PacketsOut,
+    long ErrorsIn,
+    long ErrorsOut);

@@ -1,0 +1,7 @@
+namespace MiroTia.Diagnostics;
+
+public sealed record ModuleHealthReport(
+    string Module,
+    ModuleHealth Health,
+    string Description,
+    DateTimeOffset CheckedAt);

@@ -1,0 +1,10 @@
+namespace MiroTia.Core.Connection;
+
+public enum ConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Disconnecting,
+    Error
+}

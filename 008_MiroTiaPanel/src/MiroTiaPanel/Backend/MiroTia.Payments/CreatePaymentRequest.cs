@@ -1,0 +1,3 @@
+namespace MiroTia.Payments;
+
+public sealed record CreatePaymentRequest(string UserId, TariffPlan Plan, PaymentProviderKind Provider, string IdempotencyKey);

@@ -1,0 +1,11 @@
+namespace MiroTia.Payments;
+
+public enum PaymentProviderKind
+{
+    SbP,
+    BankCard,
+    Cryptocurrency,
+    GooglePlay,
+    AppleAppStore,
+    Demo
+}

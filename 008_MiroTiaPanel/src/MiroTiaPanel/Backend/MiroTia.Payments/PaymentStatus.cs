@@ -1,0 +1,10 @@
+namespace MiroTia.Payments;
+
+public enum PaymentStatus
+{
+    Pending,
+    Paid,
+    Failed,
+    Cancelled,
+    Refunded
+}
