@@ -1,7 +1,3 @@
-using MiroTia.Core.Abstractions;
-using MiroTia.Core.Domain;
-using MiroTia.Core.Results;
-
 namespace MiroTia.Core.Connection;
 
 public sealed record VpnStatus(
@@ -29,15 +25,15 @@ public static class VpnServerObfuscation
     public const int Nl02Port = 51820;
 
     public static AmneziaWgObfuscation Nl02 { get; } = new(
-        JunkPacketCount: 6,
-        JunkPacketMinSize: 42,
-        JunkPacketMaxSize: 86,
-        MessageJunkMin: 112,
-        MessageJunkMax: 115,
-        InitHeader: 85101927u,
-        ResponseHeader: 193418948u,
-        CookieHeader: 951263128u,
-        TransportHeader: 972277246u);
+        Jc: 6,
+        Jmin: 42,
+        Jmax: 86,
+        S1: 112,
+        S2: 115,
+        H1: 85101927u,
+        H2: 193418948u,
+        H3: 951263128u,
+        H4: 972277246u);
 
     public static AmneziaWgObfuscation? ForEndpoint(string address, int port) =>
         address == Nl02Address && port == Nl02Port ? Nl02 : null;

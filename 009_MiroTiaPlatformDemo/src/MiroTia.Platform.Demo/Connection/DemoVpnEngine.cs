@@ -19,7 +19,7 @@ public sealed class DemoVpnEngine : IVpnEngine
     public DemoVpnEngine(ISystemJournal journal)
     {
         _journal = journal;
-        _status = new VpnStatus(ConnectionState.Inactive, null, null, "DEMO", null);
+        _status = new VpnStatus(ConnectionState.Disconnected, null, null, "DEMO", null);
     }
 
     /// <inheritdoc />
@@ -28,13 +28,13 @@ public sealed class DemoVpnEngine : IVpnEngine
     /// <inheritdoc />
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
-        await _journal.WriteAsync(JournalLevel.Info, "VpnEngine", "ModuleInitialized", "VPN engine initialized in DEMO mode.", null, cancellationToken);
+        await _journal.WriteAsync(JournalLevel.Information, "VpnEngine", "ModuleInitialized", "VPN engine initialized in DEMO mode.", null, cancellationToken);
     }
 
     /// <inheritdoc />
     public async Task ConnectAsync(VpnConfiguration configuration, CancellationToken cancellationToken = default)
     {
-        if (_status.State is ConnectionState.Active or ConnectionState.Connecting)
+        if (_status.State is ConnectionState.Connected or ConnectionState.Connecting)
         {
             return;
         }
@@ -45,7 +45,7 @@ public sealed class DemoVpnEngine : IVpnEngine
             await Task.Delay(400, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             _connectedAt = DateTimeOffset.UtcNow;
-            SetStatus(new VpnStatus(ConnectionState.Active, configuration.DisplayName, TimeSpan.Zero, "DEMO", null));
+            SetStatus(new VpnStatus(ConnectionState.Connected, configuration.DisplayName, TimeSpan.Zero, "DEMO", null));
             await _journal.WriteAsync(JournalLevel.Warning, "VpnEngine", "DemoSessionStarted", "DEMO session started; no VPN tunnel was created.", null, cancellationToken);
         }
         catch (Exception exception)
@@ -59,7 +59,7 @@ public sealed class DemoVpnEngine : IVpnEngine
     /// <inheritdoc />
     public async Task DisconnectAsync(CancellationToken cancellationToken = default)
     {
-        if (_status.State == ConnectionState.Inactive)
+        if (_status.State == ConnectionState.Disconnected)
         {
             return;
         }
@@ -67,8 +67,8 @@ public sealed class DemoVpnEngine : IVpnEngine
         SetStatus(_status with { State = ConnectionState.Disconnecting });
         await Task.Delay(100, cancellationToken);
         _connectedAt = null;
-        SetStatus(new VpnStatus(ConnectionState.Inactive, _status.ServerName, null, "DEMO", null));
-        await _journal.WriteAsync(JournalLevel.Info, "VpnEngine", "Disconnected", "Demo session stopped.", null, cancellationToken);
+        SetStatus(new VpnStatus(ConnectionState.Disconnected, _status.ServerName, null, "DEMO", null));
+        await _journal.WriteAsync(JournalLevel.Information, "VpnEngine", "Disconnected", "Demo session stopped.", null, cancellationToken);
     }
 
     /// <inheritdoc />
