@@ -34,6 +34,7 @@ public partial class App : Microsoft.Maui.Controls.Application
 
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
+            CrashReports.Save("UnhandledException", args.ExceptionObject as Exception);
             _ = journal.WriteAsync(
                 JournalLevel.Critical,
                 "App",

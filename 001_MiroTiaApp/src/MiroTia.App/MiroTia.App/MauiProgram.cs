@@ -17,7 +17,7 @@ public static class MauiProgram
             services =>
             {
                 services.AddSingleton<IVpnProfileStore, SecureVpnProfileStore>();
-                services.AddMiroTiaWindows();
+                services.AddMiroTiaWindows(TorterelMauiProgram.EndpointDirectoryUri);
                 services.AddSingleton<IAppUpdateInstaller, WindowsAppUpdateInstaller>();
             });
     }

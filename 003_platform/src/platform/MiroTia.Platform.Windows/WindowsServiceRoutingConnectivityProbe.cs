@@ -60,8 +60,8 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
             IPAddress[] addresses;
             try{addresses=await _resolve(host,total.Token).WaitAsync(_stageTimeout,total.Token);}
             catch(Exception error) when(!cancellationToken.IsCancellationRequested&&!total.Token.IsCancellationRequested)
-            {await ReportAsync(report,"dns",error is TimeoutException or OperationCanceledException?"timeout":"failed",timer.ElapsedMilliseconds);return false;}
-            await ReportAsync(report,"dns",addresses.Length==0?"failed":"completed",timer.ElapsedMilliseconds);if(addresses.Length==0)return false;
+            {await ReportAsync(report,"os-resolver",error is TimeoutException or OperationCanceledException?"timeout":"failed",timer.ElapsedMilliseconds);return false;}
+            await ReportAsync(report,"os-resolver",addresses.Length==0?"failed":"completed",timer.ElapsedMilliseconds);if(addresses.Length==0)return false;
             if(!addresses.Any(IsSyntheticIpv4))return false;
             timer.Restart();
             Stream tcp;
@@ -74,8 +74,8 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
                 timer.Restart();using var tls=await OpenStreamAsync(token=>_tls(tcp,host,token),total.Token);
                 await ReportAsync(report,"tls","completed",timer.ElapsedMilliseconds);timer.Restart();
                 var status=await _head(tls,host,total.Token).WaitAsync(_stageTimeout,total.Token);
-                var http=status>=200&&status<300?"ok":"failed";
-                await ReportAsync(report,"http",http,timer.ElapsedMilliseconds,status);
+                var http=status>=200&&status<300?"response":"invalid-response";
+                await ReportAsync(report,"http-head",http,timer.ElapsedMilliseconds,status);
                 using var routeStage=CancellationTokenSource.CreateLinkedTokenSource(total.Token);
                 routeStage.CancelAfter(_stageTimeout);
                 timer.Restart();
@@ -83,8 +83,8 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
                 try{route=await RouteInspector(addresses[0],routeStage.Token).WaitAsync(_stageTimeout,total.Token);}
                 catch(Exception error) when(!cancellationToken.IsCancellationRequested&&!total.Token.IsCancellationRequested)
                 {route=error is TimeoutException or OperationCanceledException?"timeout":"unavailable";}
-                await ReportAsync(report,"route",route,timer.ElapsedMilliseconds);
-                return http=="ok";
+                await ReportAsync(report,"fakeip-route",route,timer.ElapsedMilliseconds);
+                return http=="response";
             }
         }
         catch(Exception error)when(!(error is OperationCanceledException&&cancellationToken.IsCancellationRequested)){return false;}

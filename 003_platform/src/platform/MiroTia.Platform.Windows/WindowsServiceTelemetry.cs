@@ -1,5 +1,4 @@
 using System.Net.NetworkInformation;
-using MiroTia.Application;
 using MiroTia.Diagnostics;
 
 namespace MiroTia.Platform.Windows;

@@ -291,11 +291,11 @@ internal sealed class SetupWindow : Form
             var installationRoot = ValidateInstallationRoot(_installPath.Text);
             EnsureInstallationDestinationAvailable(installationRoot);
             var installation = await Task.Run(() => InstallPayload(progress, installationRoot));
-            progress.Report(new InstallProgress(92, "Создаём ярлыки приложения…"));
+            (_progress.Value, _status.Text) = (92, "Создаём ярлыки приложения…");
             CreateShortcuts(installation, _createDesktopShortcut.Checked);
-            progress.Report(new InstallProgress(97, "Регистрируем удаление приложения…"));
+            (_progress.Value, _status.Text) = (97, "Регистрируем удаление приложения…");
             RegisterUninstaller(installation);
-            progress.Report(new InstallProgress(100, "Установка завершена."));
+            (_progress.Value, _status.Text) = (100, "Установка завершена.");
 
             _progress.Value = 100;
             _status.Text = installation.RestartRequired ? "Установка завершена. Перезагрузите Windows." : "Torterel VPN установлен.";
@@ -330,6 +330,7 @@ internal sealed class SetupWindow : Form
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Error);
             _installFailed = true;
+            _backButton.Visible = true;
             _status.Text = "Проверьте причину и повторите установку или вернитесь к выбору папки.";
             _backButton.Enabled = true;
             _installButton.Text = "Повторить";

@@ -51,7 +51,7 @@ public sealed class DemoVpnEngine : IVpnEngine
         catch (Exception exception)
         {
             SetStatus(new VpnStatus(ConnectionState.Error, configuration.DisplayName, null, "DEMO", exception.Message));
-            await _journal.WriteAsync(JournalLevel.Error, "VpnEngine", "ConnectionFailed", "Demo connection lifecycle failed.", exception, cancellationToken);
+            await _journal.WriteAsync(JournalLevel.Error, "VpnEngine", "ConnectionFailed", "Demo connection lifecycle failed.", exception, CancellationToken.None);
             throw;
         }
     }

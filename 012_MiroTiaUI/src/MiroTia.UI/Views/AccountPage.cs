@@ -18,6 +18,9 @@ public sealed partial class AccountPage : ContentPage
     private readonly Label _profile = new() { TextColor = Colors.White };
     private readonly Label _verificationState = new() { LineBreakMode = LineBreakMode.WordWrap };
     private readonly Label _roleDetails = new() { LineBreakMode = LineBreakMode.WordWrap };
+    private readonly Button _verifyEmail;
+    private readonly Button _admin;
+    private readonly Button _support;
 
     private static bool RegistrationPhoneEnabled => false;
 
@@ -73,6 +76,7 @@ public sealed partial class AccountPage : ContentPage
         _signedInControls.Children.Add(logout);
         admin.IsVisible = false;
         support.IsVisible = false;
+        (_verifyEmail, _admin, _support) = (verifyEmail, admin, support);
 
         var loginTitle = new Label { Text = "Ваш аккаунт", FontSize = 17, FontAttributes = FontAttributes.Bold };
         var profileTitle = new Label { Text = "Профиль", FontSize = 17, FontAttributes = FontAttributes.Bold };

@@ -8,7 +8,6 @@ using MiroTia.Accounts;
 using MiroTia.Core.Connection;
 using MiroTia.Diagnostics;
 using MiroTia.UI.ViewModels;
-using MiroTia.UseCases.Connection;
 using MiroTia.UseCases.Presentation;
 
 namespace MiroTia.UI.Views;
@@ -190,7 +189,7 @@ public sealed partial class MainPage : ContentPage
 
         private View BuildGameTiles(IReadOnlyList<VpnRoutableService> catalog)
         {
-            var grid = new Grid { ColumnSpacing = 12, RowSpacing = 12, Padding = new Thickness(0, 6, 0, 0) };
+            var grid = _tileGrid = new Grid { ColumnSpacing = 12, RowSpacing = 12, Padding = new Thickness(0, 6, 0, 0) };
             var tiles = new List<Border>();
             var columns = 0;
             grid.SizeChanged += Relayout;
@@ -238,6 +237,32 @@ public sealed partial class MainPage : ContentPage
             }
             Relayout(4);
             return grid;
+        }
+
+        private const double MinimumGameTileWidth = 200;
+        private Grid? _tileGrid;
+
+        // As many columns as the grid's width allows.
+        private void Relayout(object? sender, EventArgs e)
+        {
+            if (_tileGrid is not { Width: > 0 } grid) return;
+            var fit = (int)((grid.Width - grid.Padding.HorizontalThickness + grid.ColumnSpacing) / (MinimumGameTileWidth + grid.ColumnSpacing));
+            if (Math.Max(1, fit) != grid.ColumnDefinitions.Count) Relayout(Math.Max(1, fit));
+        }
+
+        // Places the tiles row by row, in catalogue order, into equal columns.
+        private void Relayout(int columns)
+        {
+            var grid = _tileGrid!;
+            grid.ColumnDefinitions.Clear();
+            grid.RowDefinitions.Clear();
+            for (var column = 0; column < columns; column++) grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+            for (var index = 0; index < grid.Children.Count; index++)
+            {
+                if (index % columns == 0) grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                grid.SetColumn(grid.Children[index], index % columns);
+                grid.SetRow(grid.Children[index], index / columns);
+            }
         }
     }
 }

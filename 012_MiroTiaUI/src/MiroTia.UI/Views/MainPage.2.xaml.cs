@@ -15,7 +15,7 @@ public sealed partial class MainPage
         Games
     }
 
-    private sealed partial class ServerOptionsPresenter
+    private sealed partial class RouteSelectorContext
     {
         public async Task OpenServersAsync()
         {
@@ -28,8 +28,8 @@ public sealed partial class MainPage
             {
                 lastRouteName = (await settingsStore.GetAsync("vpn.serverName"))?.Trim() ?? "";
                 preferredId = (await settingsStore.GetAsync(PreferredServerSettingKey))?.Trim() ?? ""; if (!WindowsRouteOptions.Any(option => option.Id == preferredId && option.Available)) preferredId = "";
-                Measure();
-                Render();
+                UpdateSelectedRoute();
+                RenderRouteOptions();
             }
             catch { }
         }
@@ -37,13 +37,13 @@ public sealed partial class MainPage
         public async void Toggle(object? _, TappedEventArgs __)
         {
             bool opening = !expanded;
-            await ExpandAsync(opening);
-            if (opening) await DiscoverAsync();
+            await SetOptionsExpandedAsync(opening);
+            if (opening) await PingRoutesAsync();
         }
 
-        public async void Close(object? _, TappedEventArgs __) => await ExpandAsync(false);
+        public async void Close(object? _, TappedEventArgs __) => await SetOptionsExpandedAsync(false);
 
-        private void Render()
+        internal void RenderRouteOptions()
         {
             optionsList.Children.Clear();
             foreach (var option in WindowsRouteOptions)
@@ -52,8 +52,8 @@ public sealed partial class MainPage
                 var name = WindowsLabel(option.Name, 12, WindowsInk, true);
                 var country = WindowsLabel(option.Details, 9, WindowsMuted);
                 var check = WindowsLabel(selected ? "✓" : "", 14, WindowsGreen, true);
-                string ping = PingText(option);
-                long? pingValue = PingMilliseconds(option);
+                string ping = FormatRoutePing(option);
+                long? pingValue = GetRoutePing(option);
                 var pingLabel = WindowsLabel(ping, 10, pingValue.HasValue ? WindowsPingColor(pingValue.Value) : WindowsMuted, true);
                 pingLabel.VerticalOptions = LayoutOptions.Center;
                 AutomationProperties.SetName(pingLabel, ping.Length == 0 ? null : "Пинг " + ping);
@@ -79,9 +79,10 @@ public sealed partial class MainPage
                     tap.Tapped += async (_, _) =>
                     {
                         preferredId = option.Id;
-                        Measure();
-                        Render();
-                        await ExpandAsync(false);
+                        UpdateSelectedRoute();
+                        RenderRouteOptions();
+                        page.RefreshWindowsPingIndicator();
+                        await SetOptionsExpandedAsync(false);
                         if (settingsStore is null)
                         {
                             return;
@@ -105,7 +106,7 @@ public sealed partial class MainPage
         public async void Show(object? _, EventArgs __)
         {
             await LoadAsync();
-            await DiscoverAsync();
+            await PingRoutesAsync();
         }
     }
 }

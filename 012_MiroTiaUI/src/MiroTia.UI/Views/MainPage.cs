@@ -1,14 +1,7 @@
-using MiroTia.Contracts.Support;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Shapes;
-using MiroTia.Contracts.VpnService;
-using MiroTia.Diagnostics.Interfaces;
 using MiroTia.UI.ViewModels;
-using MiroTia.UI.Platform;
-using MiroTia.UseCases.Governance;
 using MiroTia.UseCases.Presentation;
-using MiroTia.UseCases.ServiceCatalog;
-using MiroTia.UseCases.Updates;
 
 namespace MiroTia.UI.Views;
 
@@ -28,7 +21,7 @@ public sealed partial class MainPage : ContentPage
             BackgroundColor = WindowsDim,
             VerticalOptions = LayoutOptions.Center
         };
-        Label stateLabel = WindowsLabel("НЕ ПОДКЛЮЧЕНО", 9, WindowsMuted, true, characterSpacing: 0.45);
+        Label stateLabel = WindowsLabel("НЕ ПОДКЛЮЧЕНО", 9, WindowsMuted, true, letterSpacing: 0.45);
         HorizontalStackLayout status = new()
         {
             Spacing = 7,
@@ -75,7 +68,7 @@ public sealed partial class MainPage : ContentPage
             },
             Children =
             {
-                WindowsLabel("ВАШЕ СОЕДИНЕНИЕ", 10, WindowsMuted, true, characterSpacing: 1.25),
+                WindowsLabel("ВАШЕ СОЕДИНЕНИЕ", 10, WindowsMuted, true, letterSpacing: 1.25),
                 serviceAction
             }
         };
@@ -148,7 +141,7 @@ public sealed partial class MainPage : ContentPage
             ColumnSpacing = 8,
             Margin = new Thickness(0, 5, 0, 0)
         };
-        metrics.Add(CreateWindowsMetric("ЗАДЕРЖКА", WindowsLabel("—", 13, WindowsInk, true)), 0, 0);
+        metrics.Add(CreateWindowsMetric("ЗАДЕРЖКА", _windowsLatency = WindowsLabel("—", 13, WindowsInk, true)), 0, 0);
         metrics.Add(CreateWindowsMetric("ЗАГРУЗКА", speed), 1, 0);
         metrics.Add(CreateWindowsMetric("СЕАНС", duration), 2, 0);
 
@@ -172,7 +165,13 @@ public sealed partial class MainPage : ContentPage
 
         Border card = CreateWindowsCard(body, new Thickness(20, 18));
         card.AutomationId = "ConnectionCard";
-        viewModel.PropertyChanged += Viewmodel_PropertyChanged;
+        ConnectionCardContext cardContext = new()
+        {
+            viewModel = viewModel, stateDot = stateDot, stateLabel = stateLabel, connectionTitle = connectionTitle,
+            connectionCopy = connectionCopy, duration = duration, ringTrack = track, innerRing = innerRing, connect = connect, page = this
+        };
+        viewModel.PropertyChanged += cardContext.OnViewModelPropertyChanged;
+        cardContext.UpdateConnectionCard();
         RefreshWindowsPingIndicator();
         return card;
     }
@@ -208,6 +207,23 @@ public sealed partial class MainPage : ContentPage
         < 150 => Color.FromArgb("#F2C14E"),
         _ => Color.FromArgb("#FF6B6B")
     };
+
+    private Label? _windowsLatency;
+    private RouteSelectorContext? _windowsRouteSelector;
+
+    private async void RefreshWindowsPingIndicator()
+    {
+        // The selected route; the automatic one is measured on the first server it can pick.
+        string preferredId = _windowsRouteSelector?.preferredId ?? "";
+        WindowsRouteOption? route = WindowsRouteOptions.FirstOrDefault(option => option.Id == preferredId && option.Available && option.Host != null)
+            ?? WindowsRouteOptions.FirstOrDefault(option => option.Available && option.Host != null);
+        long? ms = route?.Host is { } host ? await PingWindowsServerAsync(host) : null;
+        _windowsLatency!.Text = ms is long delay ? $"{delay} мс" : "—";
+        _windowsLatency.TextColor = ms is long value ? WindowsPingColor(value) : WindowsInk;
+    }
+
+    private Task WindowsMessageAsync(string title, string message, IServiceProvider services) =>
+        DisplayAlertAsync(title, message, "ОК");
 
     private Border BuildWindowsRouteCard(IServiceProvider services)
     {
@@ -285,18 +301,26 @@ public sealed partial class MainPage : ContentPage
         bool animating = false;
         var pings = new Dictionary<string, long?>();
         bool pinging = false;
-        Rebuild();
+        RouteSelectorContext selector = _windowsRouteSelector = new()
+        {
+            pings = pings, pinging = pinging, preferredId = preferredId, flagContainer = flagContainer, routeName = routeName,
+            routeDetails = routeDetails, lastRouteName = lastRouteName, animating = animating, expanded = expanded,
+            optionsHost = optionsHost, routeSurface = routeSurface, optionsDismiss = optionsDismiss, routeChevron = routeChevron,
+            optionsList = optionsList, settingsStore = settingsStore!, page = this, services = services
+        };
+        selector.UpdateSelectedRoute();
+        selector.RenderRouteOptions();
 
         var routeTap = new TapGestureRecognizer();
-        routeTap.Tapped += async (_, e) => await WindowsToggleRoutePopoverAsync(closeOnly: false);
+        routeTap.Tapped += selector.Toggle;
         routeSurface.GestureRecognizers.Add(routeTap);
         var dismissTap = new TapGestureRecognizer();
-        dismissTap.Tapped += async (_, e) => await WindowsToggleRoutePopoverAsync(closeOnly: true);
+        dismissTap.Tapped += selector.Close;
         optionsDismiss.GestureRecognizers.Add(dismissTap);
 
         Button gameLink = WindowsActionButton("Автоматический подбор · Подробнее →", async () =>
             await WindowsMessageAsync("Автоматический подбор", "Интерфейс меняет только эту настройку. Взвешивание задержки, доступности и результатов будет добавлено в движок маршрутизации.", services));
-        Label info = WindowsLabel("\uE72E", 13, WindowsMuted, face: "Segoe MDL2 Assets");
+        Label info = WindowsLabel("\uE72E", 13, WindowsMuted, fontFamily: "Segoe MDL2 Assets");
         Label infoText = WindowsLabel("Сервисы и игры настраиваются отдельно от основного маршрута.", 10, WindowsMuted);
         infoText.LineBreakMode = LineBreakMode.WordWrap;
         Grid gameRoute = new()
@@ -322,9 +346,10 @@ public sealed partial class MainPage : ContentPage
             {
                 try
                 {
-                    var saved = (await settingsStore.GetAsync()).PreferredProxyId;
-                    preferredId = string.IsNullOrWhiteSpace(saved) ? "" : saved;
-                    Rebuild();
+                    var saved = await settingsStore.GetAsync(PreferredServerSettingKey);
+                    selector.preferredId = string.IsNullOrWhiteSpace(saved) ? "" : saved;
+                    selector.UpdateSelectedRoute();
+                    selector.RenderRouteOptions();
                 }
                 catch
                 {
@@ -352,7 +377,10 @@ public sealed partial class MainPage : ContentPage
         Grid serviceRow = BuildWindowsShortcutRow("Маршруты сервисов", "YouTube, OpenAI и другие приложения", services100);
         Grid gameRow = BuildWindowsShortcutRow("Игровые серверы", "KCD:MP и VALORANT", games100);
         BoxView divider = new() { HeightRequest = 1, BackgroundColor = WindowsLine, Margin = new Thickness(0, 1) };
-        VerticalStackLayout stack = new() { Spacing = 9, Children = { serviceRow, divider, gameRow } };
+        HorizontalStackLayout pages = new() { Spacing = 8 };
+        AddNavigation(pages, "Подписка", () => services.GetRequiredService<SubscriptionPage>());
+        AddNavigation(pages, "Системный журнал", () => services.GetRequiredService<SystemJournalPage>());
+        VerticalStackLayout stack = new() { Spacing = 9, Children = { serviceRow, divider, gameRow, pages } };
         return CreateWindowsCard(stack, new Thickness(17, 14));
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.Maui.Controls;
 using MiroTia.UseCases.Presentation;
+using MiroTia.Updates;
 using MiroTia.UI.Services;
 
 namespace MiroTia.UI.Views;

@@ -114,5 +114,5 @@ public sealed class ServersPage : ContentPage
 public sealed class ServicesPage : SettingsPage
 {
     public ServicesPage(IAppSettingsStore store, IVpnProfileStore? profileStore = null, IVpnServiceRoutingPolicyStore? serviceRoutingStore = null, IVpnServiceRoutingEngineState? routingEngineState = null, MiroTia.Diagnostics.ISystemJournal? journal = null, IVpnEngine? vpnEngine = null)
-        : base(servicesMode: true, store, profileStore, serviceRoutingStore, routingEngineState, journal, vpnEngine) { }
+        : base(servicesOnly: true, store, profileStore, serviceRoutingStore, routingEngineState, journal, vpnEngine) { }
 }

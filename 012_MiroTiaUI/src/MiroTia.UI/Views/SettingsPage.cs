@@ -1,5 +1,4 @@
 using Microsoft.Maui.Dispatching;
-using MiroTia.Application.Presentation;
 using MiroTia.Core.Connection;
 using MiroTia.Diagnostics;
 using MiroTia.UI.Services;
@@ -144,9 +143,9 @@ public class SettingsPage : ContentPage
             Enabled: false,
             RouteId: fallbackRouteId,
             CustomEndpoints: null,
-            EndpointPort: service.RoutingKind == VpnServiceRoutingKind.GameUdpEndpoint ? 7777 : null,
+            EndpointPort: service.RoutingKind == VpnServiceRoutingKind.UdpEndpoint ? 7777 : null,
             EndpointAddress: null,
-            IncludePublicEndpointDirectory: service.RoutingKind == VpnServiceRoutingKind.GameUdpEndpoint ? service.Id == "kcdmp" : null)).ToArray());
+            IncludePublicEndpointDirectory: service.RoutingKind == VpnServiceRoutingKind.UdpEndpoint ? service.Id == "kcdmp" : null)).ToArray());
         var savedFingerprint = VpnServiceRoutingPolicyFingerprint.ComputeDraft(draftPolicy);
         var policyLoaded = false;
         var isLoadingPolicy = false;
@@ -185,7 +184,7 @@ public class SettingsPage : ContentPage
                 {
                     var service = VpnServiceCatalog.Find(setting.ServiceId);
                     return setting.Enabled
-                        && service?.RoutingKind == VpnServiceRoutingKind.GameUdpEndpoint
+                        && service?.RoutingKind == VpnServiceRoutingKind.UdpEndpoint
                         && setting.IncludePublicEndpointDirectory != true
                         && string.IsNullOrWhiteSpace(setting.CustomEndpoints)
                         && string.IsNullOrWhiteSpace(setting.EndpointAddress);
@@ -376,7 +375,7 @@ public class SettingsPage : ContentPage
             AutomationProperties.SetName(toggle, $"Направлять {service.Name} через VPN");
             AutomationProperties.SetHelpText(
                 toggle,
-                service.RoutingKind == VpnServiceRoutingKind.GameUdpEndpoint
+                service.RoutingKind == VpnServiceRoutingKind.UdpEndpoint
                     ? "Через VPN направляются UDP-подключения к публичным серверам KCD:MP и к адресам, добавленным вручную."
                     : service.Id == "telegram"
                         ? "Один переключатель для Telegram Web и Telegram Desktop: веб-версия идёт по доменам, приложение — по опубликованным IPv4-сетям Telegram. IPv6 не охвачен."
@@ -391,7 +390,7 @@ public class SettingsPage : ContentPage
             Editor? endpointEditor = null;
             Switch? publicEndpointDirectorySwitch = null;
             VerticalStackLayout? endpointPanel = null;
-            if (service.RoutingKind == VpnServiceRoutingKind.GameUdpEndpoint)
+            if (service.RoutingKind == VpnServiceRoutingKind.UdpEndpoint)
             {
                 publicEndpointDirectorySwitch = new Switch { IsToggled = setting.IncludePublicEndpointDirectory ?? true, OnColor = Color.FromArgb("#34C759"), ThumbColor = Colors.White, HorizontalOptions = LayoutOptions.End, IsEnabled = setting.Enabled, AutomationId = $"ServicePublicDirectory_{service.Id}" };
                 var directoryLabel = new Label { Text = "Все активные публичные серверы KCD:MP", FontSize = 12, VerticalOptions = LayoutOptions.Center, LineBreakMode = LineBreakMode.TailTruncation };

@@ -99,7 +99,7 @@ public sealed class WindowsSubscriptionNotice : Border
             VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
             Children = { _title, _details },
         };
-        Content = new Grid
+        var grid = new Grid
         {
             ColumnSpacing = 12,
             ColumnDefinitions =
@@ -109,14 +109,12 @@ public sealed class WindowsSubscriptionNotice : Border
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(GridLength.Auto),
             },
-            Children =
-            {
-                { mark, 0, 0 },
-                { text, 1, 0 },
-                { action, 2, 0 },
-                { close, 3, 0 },
-            },
         };
+        grid.Add(mark, 0, 0);
+        grid.Add(text, 1, 0);
+        grid.Add(action, 2, 0);
+        grid.Add(close, 3, 0);
+        Content = grid;
     }
 
     private static string Stamp(string kind) => $"{DateTime.Now:yyyy-MM-dd}|{kind}";

@@ -2,6 +2,7 @@ using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
+using Path = System.IO.Path;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using MiroTia.UI.Services;

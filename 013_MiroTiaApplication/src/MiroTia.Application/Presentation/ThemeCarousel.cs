@@ -1,4 +1,4 @@
-namespace MiroTia.Application.Presentation;
+namespace MiroTia.UseCases.Presentation;
 
 /// <summary>
 /// Tracks the selected app theme and supported continuous navigation directions.

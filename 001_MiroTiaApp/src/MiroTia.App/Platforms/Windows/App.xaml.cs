@@ -20,7 +20,8 @@ namespace MiroTia.App.WinUI
             var journal = app.Services.GetRequiredService<ISystemJournal>();
             UnhandledException += (_, args) =>
             {
-                _ = journal.WriteAsync(JournalLevel.Fatal, "Windows", "UnhandledUIException", "Unhandled WinUI exception.", args.Exception);
+                global::MiroTia.UI.Services.CrashReports.Save("UnhandledUIException", args.Exception);
+                _ = journal.WriteAsync(JournalLevel.Critical, "Windows", "UnhandledUIException", "Unhandled WinUI exception.", args.Exception);
             };
             return app;
         }

@@ -230,7 +230,7 @@ internal sealed class WindowsServiceRoutingTelemetry
     }
 
     private static bool HasDomainProbe(VpnServiceRouteSetting item) =>
-        VpnServiceCatalog.Find(item.ServiceId) is { RoutingKind: VpnServiceRoutingKind.DomainSuffixes } service &&
+        VpnServiceCatalog.Find(item.ServiceId) is { RoutingKind: VpnServiceRoutingKind.Domain } service &&
         !string.IsNullOrWhiteSpace(service.ProbeHost);
 
     private async Task ProbeServiceAsync(VpnServiceRouteSetting item, CancellationToken cancellationToken)

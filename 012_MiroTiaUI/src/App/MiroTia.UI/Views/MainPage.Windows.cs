@@ -118,7 +118,7 @@ sealed partial class WindowsRoutesPanel : ContentView
    routeRow.Add(picker,1,0);
    panel.Add(routeRow);
   }
-  if(service.RoutingKind==VpnServiceRoutingKind.PublicEndpointDirectory)
+  if(service.RoutingKind==VpnServiceRoutingKind.UdpEndpoint)
   {
    var directory=new WindowsToggle("Использовать публичный список серверов KCD:MP",$"ServicePublicDirectory_{service.Id}");
    directory.Toggled+=value=>Change(service.Id,setting=>setting with {IncludePublicEndpointDirectory=value});
@@ -216,7 +216,7 @@ sealed partial class WindowsRoutesPanel : ContentView
    var merged=latest with {Services=latest.Services.Select(setting=>_editable.Contains(setting.ServiceId)&&edited.TryGetValue(setting.ServiceId,out var local)?local:setting).ToArray()};
    await store.SaveAsync(merged);_savedFingerprint=VpnServiceRoutingPolicyFingerprint.ComputeDraft(draft);_lastError=null;
    _savedWhileConnected=await IsConnectedAsync();
-   await WriteJournalAsync(JournalLevel.Info,"ServiceRoutingSaveSucceeded",$"services={merged.Services.Count}; enabled={merged.Services.Count(item=>item.Enabled)}.");
+   await WriteJournalAsync(JournalLevel.Information,"ServiceRoutingSaveSucceeded",$"services={merged.Services.Count}; enabled={merged.Services.Count(item=>item.Enabled)}.");
   }
   catch(Exception ex) {_lastError="Не удалось сохранить: "+ex.Message;await WriteJournalAsync(JournalLevel.Error,"ServiceRoutingSaveFailed","Не удалось сохранить маршруты.",ex);}
  }

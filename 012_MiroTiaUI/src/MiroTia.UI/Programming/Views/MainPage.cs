@@ -99,7 +99,7 @@ public sealed partial class MainPage : ContentPage
 
             var incomplete = _draft.Services.FirstOrDefault(setting =>
                 _editable.Contains(setting.ServiceId) && setting.Enabled &&
-                VpnServiceCatalog.Find(setting.ServiceId) is { RoutingKind: VpnServiceRoutingKind.SteamGame } &&
+                VpnServiceCatalog.Find(setting.ServiceId) is { RoutingKind: VpnServiceRoutingKind.UdpEndpoint } &&
                 setting.IncludePublicEndpointDirectory != true &&
                 string.IsNullOrWhiteSpace(setting.CustomEndpoints) &&
                 string.IsNullOrWhiteSpace(setting.EndpointAddress));
@@ -170,21 +170,21 @@ public sealed partial class MainPage : ContentPage
             var state = viewModel.ConnectionVisualState;
             bool connected = state == Core.Connection.ConnectionState.Connected;
             bool busy = state == Core.Connection.ConnectionState.Connecting || state == Core.Connection.ConnectionState.Disconnecting;
-            stateDot.BackgroundColor = connected ? WindowsGreen : (busy ? WindowsCyan : ((state == Core.Connection.ConnectionState.Failed) ? WindowsRed : WindowsDim));
-            stateLabel.Text = connected ? "ЗАЩИЩЕНО" : (busy ? "ПОДКЛЮЧЕНИЕ" : ((state == Core.Connection.ConnectionState.Failed) ? "ТРЕБУЕТ ВНИМАНИЯ" : "НЕ ПОДКЛЮЧЕНО"));
-            stateLabel.TextColor = ((state == Core.Connection.ConnectionState.Failed) ? WindowsRed : (connected ? WindowsGreen : WindowsMuted));
+            stateDot.BackgroundColor = connected ? WindowsGreen : (busy ? WindowsCyan : ((state == Core.Connection.ConnectionState.Error) ? WindowsRed : WindowsDim));
+            stateLabel.Text = connected ? "ЗАЩИЩЕНО" : (busy ? "ПОДКЛЮЧЕНИЕ" : ((state == Core.Connection.ConnectionState.Error) ? "ТРЕБУЕТ ВНИМАНИЯ" : "НЕ ПОДКЛЮЧЕНО"));
+            stateLabel.TextColor = ((state == Core.Connection.ConnectionState.Error) ? WindowsRed : (connected ? WindowsGreen : WindowsMuted));
             connectionTitle.Text = ((!connected) ? (state switch
             {
                 Core.Connection.ConnectionState.Connecting => "Подключаем VPN",
                 Core.Connection.ConnectionState.Disconnecting => "Отключаем VPN",
-                Core.Connection.ConnectionState.Failed => "Не удалось подключиться",
+                Core.Connection.ConnectionState.Error => "Не удалось подключиться",
                 _ => "Защита выключена",
             }) : "VPN подключён");
-            connectionCopy.Text = ((state == Core.Connection.ConnectionState.Failed) ? (viewModel.Status.Error ?? viewModel.StatusText) : (connected ? (viewModel.IsFullTunnelForced ? "Весь трафик идёт через VPN" : "Трафик идёт через выбранный маршрут") : (busy ? viewModel.StatusText : (viewModel.IsFullTunnelForced ? "Нажмите, чтобы пустить весь трафик через VPN" : "Нажмите, чтобы подключиться к выбранному маршруту"))));
+            connectionCopy.Text = ((state == Core.Connection.ConnectionState.Error) ? (viewModel.Status.Error ?? viewModel.StatusText) : (connected ? (viewModel.IsFullTunnelForced ? "Весь трафик идёт через VPN" : "Трафик идёт через выбранный маршрут") : (busy ? viewModel.StatusText : (viewModel.IsFullTunnelForced ? "Нажмите, чтобы пустить весь трафик через VPN" : "Нажмите, чтобы подключиться к выбранному маршруту"))));
             duration.Text = (connected && !string.IsNullOrWhiteSpace(viewModel.ConnectionDurationText)) ? viewModel.ConnectionDurationText : "00:00:00";
-            ringTrack.Stroke = ((state == Core.Connection.ConnectionState.Failed) ? WindowsRed.WithAlpha(0.78f) : WindowsGreen.WithAlpha(0.78f));
-            innerRing.Stroke = ((state == Core.Connection.ConnectionState.Failed) ? WindowsRed.WithAlpha(0.3f) : Color.FromArgb("#315B64"));
-            connect.BackgroundColor = connected ? WindowsGreen : ((state == Core.Connection.ConnectionState.Failed) ? Color.FromArgb("#35212B") : Color.FromArgb("#10323B"));
+            ringTrack.Stroke = ((state == Core.Connection.ConnectionState.Error) ? WindowsRed.WithAlpha(0.78f) : WindowsGreen.WithAlpha(0.78f));
+            innerRing.Stroke = ((state == Core.Connection.ConnectionState.Error) ? WindowsRed.WithAlpha(0.3f) : Color.FromArgb("#315B64"));
+            connect.BackgroundColor = connected ? WindowsGreen : ((state == Core.Connection.ConnectionState.Error) ? Color.FromArgb("#35212B") : Color.FromArgb("#10323B"));
             connect.TextColor = (connected ? Color.FromArgb("#04271E") : WindowsInk);
         }
 

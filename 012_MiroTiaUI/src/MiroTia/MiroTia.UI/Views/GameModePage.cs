@@ -14,7 +14,7 @@ public sealed class GameModePage : SettingsPage
         IVpnServiceRoutingEngineState? routingEngineState = null,
         ISystemJournal? journal = null,
         IVpnEngine? vpnEngine = null)
-        : base(includeActions: true, includeStatus: true, store, profileStore, serviceRoutingStore, routingEngineState, journal, vpnEngine)
+        : base(servicesOnly: true, gameBoosterOnly: true, store, profileStore, serviceRoutingStore, routingEngineState, journal, vpnEngine)
     {
     }
 }

@@ -1,6 +1,7 @@
 using MiroTia.Core.Connection;
 using MiroTia.UI.Services;
 using MiroTia.UseCases.Presentation;
+using MiroTia.Updates;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 
 namespace MiroTia.UI.Views;

@@ -2,6 +2,7 @@ using MiroTia.Core.Connection;
 using MiroTia.Diagnostics;
 using MiroTia.NetworkDiagnostics;
 using MiroTia.Storage;
+using MiroTia.UseCases.Presentation;
 using System.Globalization;
 
 namespace MiroTia.UseCases.Routing;
@@ -20,9 +21,11 @@ public sealed class AutomaticVpnRouteSelector : IAutomaticVpnRouteSelector
     private readonly IInternetSpeedProbe speedProbe;
     private readonly ISettingsStore settings;
     private readonly ISystemJournal journal;
+    private readonly IVpnServiceRoutingPolicyStore routingPolicyStore;
 
-    public AutomaticVpnRouteSelector(IVpnEngine engine, IVpnProfileStore profileStore, INetworkDiagnostics diagnostics, IInternetSpeedProbe speedProbe, ISettingsStore settings, ISystemJournal journal)
+    public AutomaticVpnRouteSelector(IVpnEngine engine, IVpnProfileStore profileStore, INetworkDiagnostics diagnostics, IInternetSpeedProbe speedProbe, ISettingsStore settings, ISystemJournal journal, IVpnServiceRoutingPolicyStore routingPolicyStore)
     {
+        this.routingPolicyStore = routingPolicyStore;
         this.engine = engine;
         this.profileStore = profileStore;
         this.diagnostics = diagnostics;
@@ -56,7 +59,7 @@ public sealed class AutomaticVpnRouteSelector : IAutomaticVpnRouteSelector
             }
 
             var candidate = plannedCandidate.Candidate;
-            await journal.WriteAsync(JournalLevel.Info, "RouteSelector", "CandidateConnectStarted", $"candidate={candidate.Id}; profile=validated; scope=selected-services");
+            await journal.WriteAsync(JournalLevel.Information, "RouteSelector", "CandidateConnectStarted", $"candidate={candidate.Id}; profile=validated; scope=selected-services");
 
             try
             {
@@ -102,11 +105,16 @@ public sealed class AutomaticVpnRouteSelector : IAutomaticVpnRouteSelector
     private async Task<AutomaticRouteResult> ConnectSelectedServicesAsync(Candidate candidate, CancellationToken cancellationToken)
     {
         var configuration = new VpnConfiguration(candidate.Id, candidate.Name, new UriBuilder(Uri.UriSchemeHttps, candidate.Host, candidate.Port).Uri, candidate.Protocol, candidate.Id);
+        // The engine runs the full tunnel when the user chose it or no service is routed; any other scope means the choice changed mid-connect.
+        var fullTunnelChosen = await settings.GetAsync("vpn.fullTunnel", cancellationToken) == "true";
+        var expectedScope = fullTunnelChosen || !(await routingPolicyStore.GetAsync(cancellationToken)).Services.Any(item => item.Enabled)
+            ? VpnRoutingScope.FullTunnel
+            : VpnRoutingScope.SelectedServices;
         try
         {
             await engine.ConnectAsync(configuration, cancellationToken);
             if (engine is IVpnRoutingScopeProvider routingScopeProvider &&
-                await routingScopeProvider.GetRoutingScopeAsync(cancellationToken) != VpnRoutingScope.SelectedServices)
+                await routingScopeProvider.GetRoutingScopeAsync(cancellationToken) != expectedScope)
             {
                 throw new InvalidOperationException("Режим маршрутизации изменился во время подключения. Повтори подключение.");
             }
@@ -129,7 +137,7 @@ public sealed class AutomaticVpnRouteSelector : IAutomaticVpnRouteSelector
         await settings.SetAsync("vpn.protocol", candidate.Protocol, cancellationToken);
         await settings.SetAsync("network.lastLatency", "не измерено", cancellationToken);
         await settings.SetAsync("network.lastSpeed", "не измерено", cancellationToken);
-        await journal.WriteAsync(JournalLevel.Info, "RouteSelector", "ServiceRouteConfigured", $"route={candidate.Id}; scope=selected-services; result=pending; evidence=ServiceRoutingConnectivity; latency=unavailable; download=unavailable. Configuration accepted; service-route probes report payload reachability separately.", cancellationToken: cancellationToken);
+        await journal.WriteAsync(JournalLevel.Information, "RouteSelector", "ServiceRouteConfigured", $"route={candidate.Id}; scope=selected-services; result=pending; evidence=ServiceRoutingConnectivity; latency=unavailable; download=unavailable. Configuration accepted; service-route probes report payload reachability separately.", cancellationToken: cancellationToken);
         return new AutomaticRouteResult(candidate.Id, candidate.Name, null, null);
     }
 

@@ -1,0 +1,6 @@
+namespace MiroTia.UseCases.Routing;
+
+public interface IAutomaticVpnRouteSelector
+{
+    Task<AutomaticRouteResult> ConnectBestAsync(CancellationToken cancellationToken = default);
+}
