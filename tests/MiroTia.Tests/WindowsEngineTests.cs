@@ -10,6 +10,7 @@ using MiroTia.Platform.Windows;
 using MiroTia.Storage;
 using MiroTia.UseCases;
 using MiroTia.UseCases.Presentation;
+using MiroTia.UseCases.Routing;
 
 namespace MiroTia.Tests;
 
@@ -71,8 +72,10 @@ public sealed class WindowsEngineTests : IDisposable
     public async Task WindowsEngine_full_tunnel_writes_AmneziaWG_configuration_and_installs_then_removes_the_tunnel_service()
     {
         var engine = Engine("exit 0");
+        await _settings.SetAsync(WindowsVpnEngine.FullTunnelSettingKey, "true");
 
-        await engine.ConnectAsync(Nl02);
+        // The route selector accepts the full tunnel the user chose.
+        await new AutomaticVpnRouteSelector(engine, new ProfileStore(""), null!, null!, _settings, _journal, new VpnServiceRoutingPolicyStore(_settings)).ConnectBestAsync();
         var configuration = await File.ReadAllTextAsync(Data("TorterelVPN.conf"));
         var scope = await engine.GetRoutingScopeAsync();
         await engine.DisconnectAsync();
