@@ -25,6 +25,9 @@ public sealed class BackendState
     private const string PaidLevel = "Premium";
     private const string TrialLevel = "Trial";
     private const string FreeLevel = "Free";
+    // The stand-in's one node: its rated size; it carries no traffic, so its egress is 0.
+    private const int NodeMaxPeers = 250;
+    private const int NodeCapacityMbps = 1000;
 
     private static readonly Plan[] Plans =
     [
@@ -47,7 +50,6 @@ public sealed class BackendState
     private readonly List<PendingCommand> _commands = [];
     private readonly List<(Guid AccountId, DateTimeOffset AtUtc)> _emailVerificationRequests = [];
     private readonly List<(Guid AccountId, DateTimeOffset AtUtc)> _passwordResetRequests = [];
-    private readonly Dictionary<string, (Guid AccountId, DateTimeOffset ExpiresAtUtc)> _paymentLinks = [];
     private int _nextPublicId = 100001;
     private int _nextAddress = 2;
     private long _nextMessageId = 1;
@@ -262,16 +264,9 @@ public sealed class BackendState
 
     public TelegramPaymentLink CreateTelegramPaymentLink(Account caller)
     {
-        lock (_gate)
-        {
-            // A billing stand-in: the link leads to no payment and nothing is ever marked paid by it.
-            string nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
-            DateTimeOffset expires = DateTimeOffset.UtcNow.AddMinutes(3);
-            foreach (string stale in _paymentLinks.Where(x => x.Value.ExpiresAtUtc <= DateTimeOffset.UtcNow).Select(x => x.Key).ToList())
-                _paymentLinks.Remove(stale);
-            _paymentLinks[nonce] = (caller.Id, expires);
-            return new TelegramPaymentLink($"tg://resolve?domain=TorterelVpnBot&start=pay_{nonce}", expires);
-        }
+        // A billing stand-in: the link leads to no payment and nothing is ever marked paid by it.
+        string nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(12)).ToLowerInvariant();
+        return new TelegramPaymentLink($"tg://resolve?domain=TorterelVpnBot&start=pay_{nonce}", DateTimeOffset.UtcNow.AddMinutes(3));
     }
 
     // --- Support ---
@@ -528,7 +523,7 @@ public sealed class BackendState
                 _accounts.Values.Count(x => x.TrialStartedAtUtc?.AddDays(TrialDays) > now),
                 _accounts.Values.Count(x => x.ReferrerCode is not null),
                 _accounts.Values.Count(x => x.ReferralRewarded),
-                [new AdminNodeLoad(ServerId, "NL", agentAlive ? "online" : "offline", onlinePeers, 250, 0, 1000, _lastAgentPollUtc)]);
+                [new AdminNodeLoad(ServerId, "NL", agentAlive ? "online" : "offline", onlinePeers, NodeMaxPeers, 0, NodeCapacityMbps, _lastAgentPollUtc)]);
         }
     }
 

@@ -22,10 +22,12 @@ public sealed class AccountSessionTests : IDisposable
     }
 
     // One app start: the services as AddMiroTiaApplication registers them, over the device's settings file.
-    private IAccountSession Session(StandInServer server, string device = "device")
+    private IAccountSession Session(StandInServer server, string device = "device") => Session(server.BaseAddress, device);
+
+    private IAccountSession Session(Uri server, string device = "device")
     {
         var provider = new ServiceCollection()
-            .AddSingleton(new HttpClient { BaseAddress = server.BaseAddress })
+            .AddSingleton(new HttpClient { BaseAddress = server })
             .AddSingleton<IAccountApiClient, AccountApiClient>()
             .AddSingleton<ISettingsStore>(new SqliteSettingsStore(Path.Combine(_directory, device + ".db")))
             .AddSingleton<IVpnProfileStore>(_profiles)
@@ -66,11 +68,11 @@ public sealed class AccountSessionTests : IDisposable
     [Fact]
     public async Task Refused_login_or_token_leaves_the_session_signed_out_but_an_unreachable_server_keeps_the_token()
     {
-        var first = await StartServerAsync();
-        await Session(first).RegisterAsync("user@torterel.test", Password);
-        await first.DisposeAsync();
+        await using (var first = await StartServerAsync())
+            await Session(first).RegisterAsync("user@torterel.test", Password);
 
-        var offline = Session(first);
+        using var closed = StandInServer.BindClosedSocket();
+        var offline = Session(new Uri($"http://127.0.0.1:{((IPEndPoint)closed.LocalEndPoint!).Port}/"));
         var failure = await Assert.ThrowsAsync<HttpRequestException>(() => offline.RestoreAsync());
         Assert.True(AccountConnectionError.IsConnectionFailure(failure));
         Assert.True(offline.IsAuthenticated);

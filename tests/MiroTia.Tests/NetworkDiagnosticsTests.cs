@@ -10,7 +10,9 @@ public sealed class NetworkDiagnosticsTests
     private static ServiceProvider Services(Uri speedTestUri) =>
         new ServiceCollection().AddMiroTiaNetworkDiagnostics(speedTestUri).BuildServiceProvider();
 
-    private static readonly Uri ClosedPortUri = new($"http://127.0.0.1:{ClosedPort()}/speedtest/download?bytes=1000");
+    // Bound but never listening: connections are refused, and no other test can be given its port.
+    private static readonly Socket ClosedSocket = StandInServer.BindClosedSocket();
+    private static readonly Uri ClosedPortUri = new($"http://127.0.0.1:{((IPEndPoint)ClosedSocket.LocalEndPoint!).Port}/speedtest/download?bytes=1000");
 
     [Fact]
     public async Task Ping_of_loopback_gives_a_latency_without_loss()
@@ -29,7 +31,7 @@ public sealed class NetworkDiagnosticsTests
     {
         using var services = Services(ClosedPortUri);
 
-        var measurement = await services.GetRequiredService<INetworkDiagnostics>().MeasureAsync("vpn-nl-02.torterel.invalid", 2);
+        var measurement = await services.GetRequiredService<INetworkDiagnostics>().MeasureAsync(new string('x', 64) + ".invalid", 2);
 
         Assert.Equal((null, null, 100.0, 2), (measurement.AverageLatencyMs, measurement.JitterMs, measurement.PacketLossPercent, measurement.Samples));
     }
@@ -75,13 +77,6 @@ public sealed class NetworkDiagnosticsTests
         Assert.Equal(("127.0.0.1", 0.0, 42.0), (result.Connection!.Target, result.Connection.PacketLossPercent, result.Connection.DownloadMbps));
         Assert.NotNull(result.Connection.AverageLatencyMs);
         Assert.Equal(1_000_000, Assert.Single(progress.Reports).DownloadedBytes);
-    }
-
-    private static int ClosedPort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     private sealed class RecordingProgress<T> : IProgress<T>

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -39,6 +41,14 @@ public sealed class StandInServer : IAsyncDisposable
         using (var client = new HttpClient { BaseAddress = baseAddress })
             (await client.GetAsync("speedtest/download?bytes=1")).EnsureSuccessStatusCode();
         return new StandInServer(app, baseAddress);
+    }
+
+    // A loopback socket bound but never listening: connections to its port are refused while it is open.
+    public static Socket BindClosedSocket()
+    {
+        var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return socket;
     }
 
     public async ValueTask DisposeAsync()

@@ -72,7 +72,7 @@ public sealed class WindowsEngineTests : IDisposable
     public async Task WindowsEngine_full_tunnel_writes_AmneziaWG_configuration_and_installs_then_removes_the_tunnel_service()
     {
         var engine = Engine("exit 0");
-        await _settings.SetAsync(WindowsVpnEngine.FullTunnelSettingKey, "true");
+        await _settings.SetAsync(AutomaticVpnRouteSelector.FullTunnelSettingKey, "true");
 
         // The route selector accepts the full tunnel the user chose.
         await new AutomaticVpnRouteSelector(engine, new ProfileStore(""), null!, null!, _settings, _journal, new VpnServiceRoutingPolicyStore(_settings)).ConnectBestAsync();

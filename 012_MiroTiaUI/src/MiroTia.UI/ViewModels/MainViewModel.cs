@@ -9,9 +9,6 @@ namespace MiroTia.UI.ViewModels;
 
 public sealed class MainViewModel : INotifyPropertyChanged
 {
-    // Read by the engine when it connects: "true" sends all traffic through the VPN.
-    private const string FullTunnelSettingKey = "vpn.fullTunnel";
-
     private readonly IVpnEngine _engine;
     private readonly IAutomaticVpnRouteSelector _routeSelector;
     private readonly IAppSettingsStore _settings;
@@ -115,7 +112,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         _initialized = true;
         try
         {
-            _fullTunnelChosen = await _settings.GetAsync(FullTunnelSettingKey) == "true";
+            _fullTunnelChosen = bool.TryParse(await _settings.GetAsync(AutomaticVpnRouteSelector.FullTunnelSettingKey), out var chosen) && chosen;
             OnPropertyChanged(nameof(FullTunnelToggleText));
             await _engine.InitializeAsync();
             ApplyStatus(await _engine.GetStatusAsync());
@@ -183,7 +180,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(FullTunnelToggleText));
         try
         {
-            await _settings.SetAsync(FullTunnelSettingKey, _fullTunnelChosen ? "true" : "false");
+            await _settings.SetAsync(AutomaticVpnRouteSelector.FullTunnelSettingKey, _fullTunnelChosen ? "true" : "false");
         }
         catch
         {

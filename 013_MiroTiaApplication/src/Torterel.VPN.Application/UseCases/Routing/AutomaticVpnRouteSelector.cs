@@ -14,6 +14,8 @@ public sealed class AutomaticVpnRouteSelector : IAutomaticVpnRouteSelector
         new("vpn-nl-02", "Torterel VPN NL-02", "203.0.113.10", 51820, "WireGuard · UDP/51820")
     ];
     public const string PreferredServerSettingKey = "vpn.preferredServerId";
+    // The user's choice to send all traffic through the VPN ("true"/"false"), read by the engine that connects.
+    public const string FullTunnelSettingKey = "vpn.fullTunnel";
 
     private readonly IVpnEngine engine;
     private readonly IVpnProfileStore profileStore;
@@ -106,7 +108,7 @@ public sealed class AutomaticVpnRouteSelector : IAutomaticVpnRouteSelector
     {
         var configuration = new VpnConfiguration(candidate.Id, candidate.Name, new UriBuilder(Uri.UriSchemeHttps, candidate.Host, candidate.Port).Uri, candidate.Protocol, candidate.Id);
         // The engine runs the full tunnel when the user chose it or no service is routed; any other scope means the choice changed mid-connect.
-        var fullTunnelChosen = await settings.GetAsync("vpn.fullTunnel", cancellationToken) == "true";
+        var fullTunnelChosen = bool.TryParse(await settings.GetAsync(FullTunnelSettingKey, cancellationToken), out var chosen) && chosen;
         var expectedScope = fullTunnelChosen || !(await routingPolicyStore.GetAsync(cancellationToken)).Services.Any(item => item.Enabled)
             ? VpnRoutingScope.FullTunnel
             : VpnRoutingScope.SelectedServices;
