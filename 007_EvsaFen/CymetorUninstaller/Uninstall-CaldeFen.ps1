@@ -3,6 +3,7 @@
 param([int]$UninstallerProcessId = 0)
 
 $ErrorActionPreference = 'Continue'
+[Console]::OutputEncoding = [Text.Encoding]::UTF8
 $uninstallKey = 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Uninstall\CaldeFen'
 $programFiles = if ($env:ProgramW6432) { $env:ProgramW6432 } else { $env:ProgramFiles }
 $dataRoot = Join-Path $env:ProgramData 'Torterel VPN'

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -124,7 +125,8 @@ internal sealed class UninstallWindow : Form
             Arguments = $"-NoProfile -ExecutionPolicy Bypass -File \"{scriptPath}\" -UninstallerProcessId {Process.GetCurrentProcess().Id}",
             UseShellExecute = false,
             CreateNoWindow = true,
-            RedirectStandardError = true
+            RedirectStandardError = true,
+            StandardErrorEncoding = Encoding.UTF8
         }) ?? throw new InvalidOperationException("Не удалось запустить PowerShell.");
         var error = await Task.Run(() => process.StandardError.ReadToEnd(), cancellationToken);
         await Task.Run(process.WaitForExit, cancellationToken);

@@ -26,6 +26,7 @@ public partial class App : Microsoft.Maui.Controls.Application
         {
             SecureStorage.Default.RemoveAll();
             Preferences.Default.Clear();
+            if (Directory.Exists(FileSystem.AppDataDirectory)) Directory.Delete(FileSystem.AppDataDirectory, recursive: true);
             Environment.Exit(0);
         }
 

@@ -350,6 +350,7 @@ public sealed partial class MainPage : ContentPage
                     selector.preferredId = string.IsNullOrWhiteSpace(saved) ? "" : saved;
                     selector.UpdateSelectedRoute();
                     selector.RenderRouteOptions();
+                    RefreshWindowsPingIndicator();
                 }
                 catch
                 {

@@ -99,10 +99,10 @@ public sealed class StartupUpdateGatePage : ContentPage
         overlay.ShowSkip(false);
         overlay.SetStatus("Открываем приложение…");
         await overlay.CompleteAsync();
-        await EnterAppAsync();
 
-        // Only now does the app window appear, centred on the main display.
+        // Only now does the app window appear, centred on the main display (before the crash-report question, which it shows).
         RevealWindow();
+        await EnterAppAsync();
     }
 
     /// <summary>Open the app's single window in the middle of the main display.</summary>

@@ -191,6 +191,7 @@ public sealed partial class MainPage : ContentPage
             StyleWindowsNavItem(item, icon, title, itemSection == section);
         PlaceWindowsSidebarTab(animate: true);
         panel?.ReloadAsync();
+        if (panel is null) _ = services.GetRequiredService<MainViewModel>().RefreshFullTunnelAvailabilityAsync();
     }
 
     private void PlaceWindowsSidebarTab(bool animate)
