@@ -58,7 +58,8 @@ if (Get-Service -Name 'AmneziaWGTunnel$TorterelVPN' -ErrorAction SilentlyContinu
 # What the service routing left: its NRPT rules (the "CymetorServices" adapter goes with sing-box).
 Get-DnsClientNrptRule -ErrorAction SilentlyContinue | Where-Object Comment -eq 'TorterelVPN' | Remove-DnsClientNrptRule -Force -ErrorAction SilentlyContinue
 
-# The app clears its secure storage and preferences (App.xaml.cs --cymetor-uninstall-cleanup).
+# CaldeFen.exe --cymetor-uninstall-cleanup (App.xaml.cs) clears the app's secure storage and preferences and deletes
+# its app-data folder (FileSystem.AppDataDirectory: the settings database, the journal, the last crash report).
 $app = $installations | ForEach-Object { Join-Path $_ 'CaldeFen.exe' } | Where-Object { Test-Path $_ } | Select-Object -First 1
 if ($app) {
     $cleanup = Start-Process -FilePath $app -ArgumentList '--cymetor-uninstall-cleanup' -PassThru -WindowStyle Hidden

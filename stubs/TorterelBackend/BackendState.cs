@@ -289,7 +289,7 @@ public sealed class BackendState
         lock (_gate)
         {
             return _conversations
-                .Where(x => IsStaff(caller) || x.UserId == caller.Id)
+                .Where(x => IsStaff(caller) ? x.Status == "Open" : x.UserId == caller.Id)
                 .OrderBy(x => x.Status == "Open" ? 0 : 1)
                 .ThenByDescending(x => x.UpdatedAtUtc)
                 .ToList();

@@ -1,10 +1,16 @@
+using System.Diagnostics;
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using MiroTia.Accounts;
 using MiroTia.Core.Connection;
+using MiroTia.Diagnostics;
+using MiroTia.NetworkDiagnostics;
+using MiroTia.Platform.Windows;
 using MiroTia.Storage;
 using MiroTia.UseCases;
 using MiroTia.UseCases.Accounts;
+using MiroTia.UseCases.Presentation;
+using MiroTia.UseCases.Routing;
 
 namespace MiroTia.Tests;
 
@@ -50,7 +56,8 @@ public sealed class AccountSessionTests : IDisposable
         Assert.Equal(registered, await session.LoginAsync("user@torterel.test", Password));
         Assert.Equal(("user@torterel.test", "User"), (session.Profile?.Email, session.Profile?.Role));
 
-        await session.ClaimTrialAsync();
+        var trial = await session.ClaimTrialAsync();
+        Assert.Equal(("Trial", trial.EndsAtUtc), (session.Profile?.SubscriptionLevel, session.Profile?.SubscriptionExpiresAtUtc));
         await session.RefreshVpnProfilesAsync();
         Assert.Contains("clientPrivateKey", _profiles.Profiles["vpn-nl-02"]);
 
@@ -60,6 +67,9 @@ public sealed class AccountSessionTests : IDisposable
 
         await restarted.LogoutAsync();
         Assert.Equal((false, null, 0), (restarted.IsAuthenticated, restarted.Profile, _profiles.Profiles.Count));
+        // The first start still holds the token the server has just revoked: its logout is refused and still signs out.
+        await session.LogoutAsync();
+        Assert.False(session.IsAuthenticated);
         var afterLogout = Session(server);
         await afterLogout.RestoreAsync();
         Assert.Equal((false, null), (afterLogout.IsAuthenticated, afterLogout.Profile));
@@ -85,6 +95,9 @@ public sealed class AccountSessionTests : IDisposable
 
         var login = await Assert.ThrowsAsync<HttpRequestException>(() => refused.LoginAsync("user@torterel.test", Password));
         Assert.Equal((HttpStatusCode.Unauthorized, false, null), (login.StatusCode, refused.IsAuthenticated, refused.Profile));
+
+        await offline.LogoutAsync();
+        Assert.False(offline.IsAuthenticated);
     }
 
     [Fact]
@@ -107,6 +120,7 @@ public sealed class AccountSessionTests : IDisposable
         Assert.Equal((conversation.Id, "Не подключается VPN"), (queued.Id, queued.LastMessage));
         await support.SendSupportMessageAsync(conversation.Id, "Перезапустите приложение");
         Assert.Equal("Closed", (await support.CloseSupportConversationAsync(conversation.Id)).Status);
+        Assert.Empty(await support.ListSupportConversationsAsync());
 
         var messages = await user.ListSupportMessagesAsync(conversation.Id);
         Assert.Equal(["User", "Support"], messages.Select(message => message.SenderRole));
@@ -150,6 +164,44 @@ public sealed class AccountSessionTests : IDisposable
         Assert.False((await invited.SetReferrerAsync(inviterAccount.PublicId)).CanEnterCode);
         var referral = await inviter.GetReferralAsync();
         Assert.Equal((inviterAccount.PublicId, 1), (referral.Code, referral.Invited));
+    }
+
+    [Fact]
+    public async Task Connect_fetches_the_accounts_profile_for_the_engine_and_a_refused_fetch_carries_the_servers_message()
+    {
+        await using var server = await StartServerAsync();
+        var settings = new SqliteSettingsStore(Path.Combine(_directory, "device.db"));
+        using var journal = new SerilogSystemJournal(Path.Combine(_directory, "journal"));
+        var provider = new ServiceCollection()
+            .AddSingleton(new HttpClient { BaseAddress = server.BaseAddress })
+            .AddSingleton<IAccountApiClient, AccountApiClient>()
+            .AddSingleton<ISettingsStore>(settings)
+            .AddSingleton<IVpnProfileStore>(_profiles)
+            .AddSingleton<ISystemJournal>(journal)
+            .AddMiroTiaNetworkDiagnostics(new Uri(server.BaseAddress, "speedtest/download"))
+            .AddSingleton<IVpnEngine>(services => new WindowsVpnEngine(journal, _profiles, services.GetRequiredService<IVpnServiceRoutingPolicyStore>(),
+                services.GetRequiredService<IVpnServiceRoutingEngineState>(), settings)
+            {
+                DataDirectory = Path.Combine(_directory, "data"),
+                StartProcess = info => Process.Start(new ProcessStartInfo("true") { RedirectStandardOutput = info.RedirectStandardOutput })!
+            })
+            .AddMiroTiaApplication()
+            .BuildServiceProvider();
+        _providers.Add(provider);
+        var session = provider.GetRequiredService<IAccountSession>();
+        var engine = provider.GetRequiredService<IVpnEngine>();
+        await session.RegisterAsync("user@torterel.test", Password);
+
+        // As the main window connects: the account's profiles first, then the route.
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() => session.RefreshVpnProfilesAsync());
+        Assert.Equal("VPN-профили доступны только с активной подпиской или пробным периодом.", refused.Message);
+        await session.ClaimTrialAsync();
+        await session.RefreshVpnProfilesAsync();
+        await provider.GetRequiredService<IAutomaticVpnRouteSelector>().ConnectBestAsync();
+
+        Assert.Equal(ConnectionState.Connected, (await engine.GetStatusAsync()).State);
+        Assert.Contains("Endpoint = 127.0.0.1:", await File.ReadAllTextAsync(Path.Combine(_directory, "data", "TorterelVPN.conf")));
+        await engine.DisconnectAsync();
     }
 
     private sealed class MemoryProfileStore : IVpnServerProfileStore

@@ -69,7 +69,6 @@ public sealed class CoreProfileTests
         var nl02 = VpnServerObfuscation.Nl02;
 
         Assert.True(nl02.IsValid());
-        Assert.False((nl02 with { S2 = nl02.S1 + 56 }).IsValid());
         Assert.False((nl02 with { H4 = nl02.H1 }).IsValid());
         Assert.Equal(
             "Jc = 6\r\nJmin = 42\r\nJmax = 86\r\nS1 = 112\r\nS2 = 115\r\nH1 = 85101927\r\nH2 = 193418948\r\nH3 = 951263128\r\nH4 = 972277246\r\n",

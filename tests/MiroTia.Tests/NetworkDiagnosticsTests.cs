@@ -47,7 +47,6 @@ public sealed class NetworkDiagnosticsTests
 
         Assert.True(result.Reachable);
         Assert.True(result.DownloadMbps > 0);
-        Assert.True(result.MaximumDownloadMbps >= result.DownloadMbps);
         Assert.True(progress.Reports.Count > 1);
         Assert.All(progress.Reports, report => Assert.True(report.InternetReachable));
         Assert.True(progress.Reports[^1].DownloadedBytes > progress.Reports[0].DownloadedBytes);

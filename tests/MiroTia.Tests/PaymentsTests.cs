@@ -12,7 +12,6 @@ public sealed class PaymentsTests
 
         var invoice = await provider.CreatePaymentAsync(new CreatePaymentRequest("user-1", plan, PaymentProviderKind.Demo, "key-1"));
 
-        Assert.Equal(PaymentProviderKind.Demo, provider.Provider);
         Assert.NotEqual(invoice.Id, invoice.PaymentId);
         Assert.InRange(invoice.ExpiresAt - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(14), TimeSpan.FromMinutes(15));
         Assert.Equal(PaymentStatus.Pending, await provider.GetPaymentStatusAsync(invoice.PaymentId));

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Sockets;
 using Microsoft.Extensions.DependencyInjection;
 using MiroTia.Core.Connection;
@@ -31,7 +32,7 @@ public sealed class UseCasesTests : IDisposable
             .AddSingleton<ISettingsStore>(new SqliteSettingsStore(DatabasePath))
             .AddSingleton<IVpnProfileStore, NoProfileStore>()
             .AddSingleton<IModuleMonitor, ModuleMonitor>()
-            .AddSingleton<IModuleHealthCheck, DegradedCheck>()
+            .AddSingleton(_ => new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") })
             .AddMiroTiaNetworkDiagnostics(new Uri("http://127.0.0.1:9/speedtest"))
             .AddMiroTiaDemo()
             .AddMiroTiaApplication();
@@ -122,7 +123,7 @@ public sealed class UseCasesTests : IDisposable
     [Fact]
     public async Task AppDiagnostics_maps_levels_and_health_both_ways_through_the_journal()
     {
-        var services = Services();
+        var services = Services(collection => collection.AddSingleton<IModuleHealthCheck, DegradedCheck>());
         var diagnostics = services.GetRequiredService<IAppDiagnostics>();
         await diagnostics.WriteAsync(AppLogLevel.Info, "App", "Started", "Приложение запущено.");
         await diagnostics.WriteAsync(AppLogLevel.Critical, "App", "Crashed", "Сбой.");
@@ -131,7 +132,27 @@ public sealed class UseCasesTests : IDisposable
         Assert.Equal("Started", info.Event);
         var critical = Assert.Single(await diagnostics.SearchAsync(level: AppLogLevel.Critical));
         Assert.Equal(("Crashed", AppLogLevel.Critical), (critical.Event, critical.Level));
-        Assert.Equal(AppModuleHealth.Degraded, Assert.Single(await diagnostics.CheckModulesAsync()).Health);
+        var degraded = Assert.Single(await diagnostics.CheckModulesAsync(), report => report.Description == "Медленный диск.");
+        Assert.Equal(AppModuleHealth.Degraded, degraded.Health);
+    }
+
+    [Fact]
+    public async Task Module_check_reports_storage_account_server_and_engine_and_an_unreachable_server()
+    {
+        Task<IReadOnlyList<AppModuleHealthReport>> CheckAgainst(Uri server) => Services(collection => collection.AddSingleton(_ => new HttpClient { BaseAddress = server }))
+            .GetRequiredService<IAppDiagnostics>().CheckModulesAsync();
+
+        await using (var standIn = await StandInServer.StartAsync())
+        {
+            var reports = await CheckAgainst(standIn.BaseAddress);
+            Assert.Equal([("Storage", AppModuleHealth.Healthy), ("BackendClient", AppModuleHealth.Healthy), ("VpnEngine", AppModuleHealth.Healthy)],
+                reports.Select(report => (report.Module, report.Health)));
+        }
+
+        using var closed = StandInServer.BindClosedSocket();
+        var backend = Assert.Single(await CheckAgainst(new Uri($"http://127.0.0.1:{((IPEndPoint)closed.LocalEndPoint!).Port}/")), report => report.Module == "BackendClient");
+        Assert.Equal(AppModuleHealth.Unavailable, backend.Health);
+        Assert.StartsWith("Сервер аккаунтов недоступен:", backend.Description);
     }
 
     [Fact]

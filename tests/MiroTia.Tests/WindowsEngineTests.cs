@@ -162,6 +162,31 @@ public sealed class WindowsEngineTests : IDisposable
         Assert.Contains("stage=worker-start; result=failed", await JournalTextAsync());
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task WindowsEngine_supervisor_stopping_by_itself_after_ready_ends_in_Error_and_a_user_disconnect_in_Disconnected(bool failedLine)
+    {
+        await new VpnServiceRoutingPolicyStore(_settings).SaveAsync(Policy(new VpnServiceRouteSetting("youtube", true, "vpn-nl-02")));
+        var trigger = Path.Combine(_directory, "stop-now");
+        var engine = Engine(Progress("ready ready") + $"while [ ! -e '{trigger}' ]; do sleep 0.05; done; " + Progress(failedLine ? ["worker-monitor failed", "stop succeeded"] : ["stop succeeded"]));
+        var states = new List<ConnectionState>();
+        var error = new TaskCompletionSource<VpnStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        engine.StatusChanged += (_, status) => { states.Add(status.State); if (status.State == ConnectionState.Error) error.TrySetResult(status); };
+
+        await engine.ConnectAsync(Nl02);
+        await File.WriteAllTextAsync(trigger, "");
+        var status = await error.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        // The session is already taken down when Error is raised; the user's disconnect then ends plainly.
+        Assert.Contains(failedLine ? "этап worker-monitor завершился ошибкой" : "неожиданно остановилась", status.Error);
+        Assert.Null((await engine.GetStatusAsync()).ConnectedFor);
+        Assert.Throws<ArgumentException>(() => Process.GetProcessById(Assert.Single(_started).ProcessId));
+        Assert.False(File.Exists(Data("service-routing/sing-box.json")));
+        await engine.DisconnectAsync();
+        Assert.Equal([ConnectionState.Connecting, ConnectionState.Connected, ConnectionState.Error, ConnectionState.Disconnecting, ConnectionState.Disconnected], states);
+    }
+
     [Fact]
     public async Task WindowsEngine_connectivity_probe_stages_reach_the_journal()
     {

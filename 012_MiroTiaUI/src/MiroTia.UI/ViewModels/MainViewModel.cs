@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using MiroTia.Core.Connection;
+using MiroTia.UseCases.Accounts;
 using MiroTia.UseCases.Presentation;
 using MiroTia.UseCases.Routing;
 
@@ -13,6 +14,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private readonly IAutomaticVpnRouteSelector _routeSelector;
     private readonly IAppSettingsStore _settings;
     private readonly IVpnServiceRoutingPolicyStore _routingPolicyStore;
+    private readonly IAccountSession _session;
     private VpnStatus _status = new(ConnectionState.Disconnected, null, null, string.Empty);
     private string _downloadSpeedText = "—";
     private string _uploadSpeedText = "—";
@@ -31,12 +33,14 @@ public sealed class MainViewModel : INotifyPropertyChanged
         IVpnEngine engine,
         IAutomaticVpnRouteSelector routeSelector,
         IAppSettingsStore settings,
-        IVpnServiceRoutingPolicyStore routingPolicyStore)
+        IVpnServiceRoutingPolicyStore routingPolicyStore,
+        IAccountSession session)
     {
         _engine = engine;
         _routeSelector = routeSelector;
         _settings = settings;
         _routingPolicyStore = routingPolicyStore;
+        _session = session;
         ToggleConnectionCommand = new Command(async () => await ToggleConnectionAsync());
         ToggleFullTunnelCommand = new Command(async () => await ToggleFullTunnelAsync());
         _engine.StatusChanged += (_, status) => MainThread.BeginInvokeOnMainThread(() => ApplyStatus(status));
@@ -160,6 +164,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
             _connectFailed = false;
             ApplyStatus(_status with { State = ConnectionState.Connecting, Error = null });
             await RefreshFullTunnelAvailabilityAsync();
+            // The account's current profiles: a trial or subscription approved during the session counts at once.
+            await _session.RefreshVpnProfilesAsync();
             await _routeSelector.ConnectBestAsync();
             ApplyStatus(await _engine.GetStatusAsync());
         }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Shapes;
+using MiroTia.Core.Connection;
 using MiroTia.UI.ViewModels;
 using MiroTia.UseCases.Presentation;
 
@@ -217,9 +218,24 @@ public sealed partial class MainPage : ContentPage
         string preferredId = _windowsRouteSelector?.preferredId ?? "";
         WindowsRouteOption? route = WindowsRouteOptions.FirstOrDefault(option => option.Id == preferredId && option.Available && option.Host != null)
             ?? WindowsRouteOptions.FirstOrDefault(option => option.Available && option.Host != null);
-        long? ms = route?.Host is { } host ? await PingWindowsServerAsync(host) : null;
+        string? address = route is null ? null : await GetRouteServerAddressAsync(_windowsRouteSelector?.services, route);
+        long? ms = address is not null ? await PingWindowsServerAsync(address) : null;
         _windowsLatency!.Text = ms is long delay ? $"{delay} мс" : "—";
         _windowsLatency.TextColor = ms is long value ? WindowsPingColor(value) : WindowsInk;
+    }
+
+    // A route is pinged at the server of the account's profile stored for it; before a profile is fetched there is none.
+    private static async Task<string?> GetRouteServerAddressAsync(IServiceProvider? services, WindowsRouteOption route)
+    {
+        try
+        {
+            return services?.GetService<IVpnProfileStore>() is IVpnServerProfileStore store
+                && await store.GetProfileAsync(route.Id) is { Length: > 0 } profile ? WireGuardProfile.Parse(profile).ServerAddress : null;
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     private Task WindowsMessageAsync(string title, string message, IServiceProvider services) =>
@@ -317,6 +333,7 @@ public sealed partial class MainPage : ContentPage
         var dismissTap = new TapGestureRecognizer();
         dismissTap.Tapped += selector.Close;
         optionsDismiss.GestureRecognizers.Add(dismissTap);
+        Appearing += selector.Show;
 
         Button gameLink = WindowsActionButton("Автоматический подбор · Подробнее →", async () =>
             await WindowsMessageAsync("Автоматический подбор", "Интерфейс меняет только эту настройку. Взвешивание задержки, доступности и результатов будет добавлено в движок маршрутизации.", services));

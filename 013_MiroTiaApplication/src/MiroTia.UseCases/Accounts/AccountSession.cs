@@ -87,6 +87,11 @@ public sealed class AccountSession(IAccountApiClient api, ISettingsStore setting
             if (_accessToken is not null)
                 await api.LogoutAsync(_accessToken, cancellationToken);
         }
+        catch (Exception exception) when (exception is HttpRequestException { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden }
+            || AccountConnectionError.IsConnectionFailure(exception) && !cancellationToken.IsCancellationRequested)
+        {
+            // The server refused the token or could not be reached: the local sign-out below still ends the session.
+        }
         finally
         {
             await ForgetTokenAsync(cancellationToken);
@@ -141,14 +146,14 @@ public sealed class AccountSession(IAccountApiClient api, ISettingsStore setting
     public Task<TrialStatus> GetTrialAsync(CancellationToken cancellationToken = default) =>
         api.GetTrialAsync(Token, cancellationToken);
 
-    public Task<TrialStatus> ClaimTrialAsync(CancellationToken cancellationToken = default) =>
-        api.ClaimTrialAsync(Token, cancellationToken);
+    public async Task<TrialStatus> ClaimTrialAsync(CancellationToken cancellationToken = default) =>
+        await ReloadProfileAfterAsync(api.ClaimTrialAsync(Token, cancellationToken), cancellationToken);
 
     public Task<ReferralStatus> GetReferralAsync(CancellationToken cancellationToken = default) =>
         api.GetReferralAsync(Token, cancellationToken);
 
-    public Task<ReferralStatus> SetReferrerAsync(int code, CancellationToken cancellationToken = default) =>
-        api.SetReferrerAsync(Token, code, cancellationToken);
+    public async Task<ReferralStatus> SetReferrerAsync(int code, CancellationToken cancellationToken = default) =>
+        await ReloadProfileAfterAsync(api.SetReferrerAsync(Token, code, cancellationToken), cancellationToken);
 
     public Task<AdminBusinessSummary> GetAdminBusinessAsync(CancellationToken cancellationToken = default) =>
         api.GetAdminBusinessAsync(Token, cancellationToken);
@@ -164,6 +169,14 @@ public sealed class AccountSession(IAccountApiClient api, ISettingsStore setting
         _expiresAtUtc = response.ExpiresAtUtc;
         Profile = ToView(response.Profile);
         return Profile;
+    }
+
+    // A trial or a referrer's bonus days change the subscription: the profile is read again once the server took the change.
+    private async Task<T> ReloadProfileAfterAsync<T>(Task<T> change, CancellationToken cancellationToken)
+    {
+        var result = await change;
+        Profile = ToView(await api.GetProfileAsync(Token, cancellationToken));
+        return result;
     }
 
     private async Task ForgetTokenAsync(CancellationToken cancellationToken)

@@ -297,7 +297,8 @@ public sealed partial class MainPage : ContentPage
                 RenderRouteOptions();
                 foreach (var item in WindowsRouteOptions.Where((WindowsRouteOption item) => item.Available && item.Host != null))
                 {
-                    pings[item.Id] = await PingWindowsServerAsync(item.Host);
+                    if (await GetRouteServerAddressAsync(services, item) is { } address)
+                        pings[item.Id] = await PingWindowsServerAsync(address);
                 }
             }
             finally
