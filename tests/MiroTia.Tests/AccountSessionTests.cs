@@ -30,17 +30,19 @@ public sealed class AccountSessionTests : IDisposable
     // One app start: the services as AddMiroTiaApplication registers them, over the device's settings file.
     private IAccountSession Session(StandInServer server, string device = "device") => Session(server.BaseAddress, device);
 
-    private IAccountSession Session(Uri server, string device = "device")
+    private IAccountSession Session(Uri server, string device = "device") => Start(server, device).GetRequiredService<IAccountSession>();
+
+    private ServiceProvider Start(Uri server, string device = "device", Action<IServiceCollection>? platform = null)
     {
-        var provider = new ServiceCollection()
+        var services = new ServiceCollection()
             .AddSingleton(new HttpClient { BaseAddress = server })
             .AddSingleton<IAccountApiClient, AccountApiClient>()
             .AddSingleton<ISettingsStore>(new SqliteSettingsStore(Path.Combine(_directory, device + ".db")))
-            .AddSingleton<IVpnProfileStore>(_profiles)
-            .AddMiroTiaApplication()
-            .BuildServiceProvider();
+            .AddSingleton<IVpnProfileStore>(_profiles);
+        platform?.Invoke(services);
+        var provider = services.AddMiroTiaApplication().BuildServiceProvider();
         _providers.Add(provider);
-        return provider.GetRequiredService<IAccountSession>();
+        return provider;
     }
 
     private static Task<StandInServer> StartServerAsync() =>
@@ -170,24 +172,16 @@ public sealed class AccountSessionTests : IDisposable
     public async Task Connect_fetches_the_accounts_profile_for_the_engine_and_a_refused_fetch_carries_the_servers_message()
     {
         await using var server = await StartServerAsync();
-        var settings = new SqliteSettingsStore(Path.Combine(_directory, "device.db"));
         using var journal = new SerilogSystemJournal(Path.Combine(_directory, "journal"));
-        var provider = new ServiceCollection()
-            .AddSingleton(new HttpClient { BaseAddress = server.BaseAddress })
-            .AddSingleton<IAccountApiClient, AccountApiClient>()
-            .AddSingleton<ISettingsStore>(settings)
-            .AddSingleton<IVpnProfileStore>(_profiles)
+        var provider = Start(server.BaseAddress, platform: collection => collection
             .AddSingleton<ISystemJournal>(journal)
             .AddMiroTiaNetworkDiagnostics(new Uri(server.BaseAddress, "speedtest/download"))
             .AddSingleton<IVpnEngine>(services => new WindowsVpnEngine(journal, _profiles, services.GetRequiredService<IVpnServiceRoutingPolicyStore>(),
-                services.GetRequiredService<IVpnServiceRoutingEngineState>(), settings)
+                services.GetRequiredService<IVpnServiceRoutingEngineState>(), services.GetRequiredService<ISettingsStore>())
             {
                 DataDirectory = Path.Combine(_directory, "data"),
                 StartProcess = info => Process.Start(new ProcessStartInfo("true") { RedirectStandardOutput = info.RedirectStandardOutput })!
-            })
-            .AddMiroTiaApplication()
-            .BuildServiceProvider();
-        _providers.Add(provider);
+            }));
         var session = provider.GetRequiredService<IAccountSession>();
         var engine = provider.GetRequiredService<IVpnEngine>();
         await session.RegisterAsync("user@torterel.test", Password);
