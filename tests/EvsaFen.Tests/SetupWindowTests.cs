@@ -1,9 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using EvsaFen;
 using Microsoft.Win32;
 using Xunit;
+
+// Mono's Windows Forms draws from one thread at a time: the classes that show windows run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EvsaFen.Tests;
 
@@ -60,6 +65,33 @@ public sealed class SetupWindowTests
         }
     }
 
+    // Shows the folder dialog: run under a display (xvfb-run on Linux).
+    [Theory]
+    [InlineData("Torterel")]
+    [InlineData("")]
+    public void BrowseFromBareOrBlankFolderNameOpensTheFolderDialog(string text)
+    {
+        using var window = new SetupWindow();
+        var installPath = (TextBox)typeof(SetupWindow).GetField("_installPath", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        installPath.Text = text;
+        var dialogShown = false;
+        using var closer = new Timer { Interval = 200 };
+        closer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(form => form != window).ToArray())
+            {
+                dialogShown = true;
+                form.Close();
+            }
+        };
+        closer.Start();
+
+        Invoke(window, "BrowseClicked", null, EventArgs.Empty);
+
+        Assert.True(dialogShown);
+        Assert.Equal(text, installPath.Text);
+    }
+
     [Theory]
     [InlineData(new[] { "--update", "--wait-pid=4242" }, 4242)]
     [InlineData(new[] { "--update", "--wait-pid=abc" }, 0)]
@@ -75,11 +107,13 @@ public sealed class SetupWindowTests
         return folder;
     }
 
-    private static object? Call(string method, params object?[] arguments)
+    private static object? Call(string method, params object?[] arguments) => Invoke(null, method, arguments);
+
+    private static object? Invoke(SetupWindow? window, string method, params object?[] arguments)
     {
         try
         {
-            return typeof(SetupWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, arguments);
+            return typeof(SetupWindow).GetMethod(method, BindingFlags.NonPublic | (window is null ? BindingFlags.Static : BindingFlags.Instance))!.Invoke(window, arguments);
         }
         catch (TargetInvocationException exception)
         {

@@ -50,6 +50,7 @@ public sealed class CoreProfileTests
         var profile = VlessRealityProfile.Parse($"vless://{UserId}@127.0.0.1:443{query}");
 
         Assert.Equal(("127.0.0.1", "www.example.com", "ab12", "NL 02"), (profile.Server, profile.ServerName, profile.ShortId, profile.DisplayName));
+        Assert.Equal("0123456789abcdef", VlessRealityProfile.Parse($"vless://{UserId}@127.0.0.1:443{query.Replace("sid=ab12", "sid=0123456789abcdef")}").ShortId);
         Assert.Throws<FormatException>(() => VlessRealityProfile.Parse($"vless://{UserId}@vpn.example.invalid:443{query}"));
     }
 

@@ -14,7 +14,7 @@ public sealed class DiagnosticsTests : IDisposable
         using var journal = new SerilogSystemJournal(_directory);
         await journal.WriteAsync(JournalLevel.Information, "Accounts", "SignedIn", "Вход выполнен; token=abc123 password: hunter2");
         await journal.WriteAsync(JournalLevel.Error, "VpnEngine", "ConnectionFailed", "Tunnel failed.",
-            new InvalidOperationException("Authorization: Bearer xyz789"));
+            new InvalidOperationException("Authorization: Bearer xyz789, Authorization: Basic dXNlcjpwYXNz"));
 
         var byText = await journal.SearchAsync("signedin");
         var errors = await journal.SearchAsync(level: JournalLevel.Error);
@@ -29,6 +29,7 @@ public sealed class DiagnosticsTests : IDisposable
         Assert.DoesNotContain("abc123", report);
         Assert.DoesNotContain("hunter2", report);
         Assert.DoesNotContain("xyz789", report);
+        Assert.DoesNotContain("dXNlcjpwYXNz", report);
     }
 
     [Fact]

@@ -192,8 +192,10 @@ public sealed class WindowsEngineTests : IDisposable
     {
         var policy = Policy(new VpnServiceRouteSetting("youtube", true, "vpn-nl-02"));
         var telemetry = new WindowsServiceRoutingTelemetry(_journal, Guid.NewGuid().ToString("N"), policy, DateTimeOffset.UtcNow);
-        var probe = new WindowsServiceRoutingConnectivityProbe((_, _) => Task.FromResult(new[] { IPAddress.Parse("198.19.0.7") }),
-            (_, _) => Task.FromResult<Stream>(new MemoryStream()), (stream, _, _) => Task.FromResult(stream), (_, _, _) => Task.FromResult(204))
+        // The resolver lists an ordinary address before the synthetic one; only a synthetic address is connectable.
+        var probe = new WindowsServiceRoutingConnectivityProbe((_, _) => Task.FromResult(new[] { IPAddress.Parse("192.0.2.7"), IPAddress.Parse("198.19.0.7") }),
+            (address, _) => WindowsServiceRoutingConnectivityProbe.IsSyntheticIpv4(address) ? Task.FromResult<Stream>(new MemoryStream()) : throw new InvalidOperationException(),
+            (stream, _, _) => Task.FromResult(stream), (_, _, _) => Task.FromResult(204))
         { RouteInspector = (_, _) => Task.FromResult("expected-tun") };
         var youtube = policy.Services.Single(item => item.ServiceId == "youtube");
 

@@ -116,9 +116,9 @@ public sealed class SerilogSystemJournal : ISystemJournal, IDisposable
 
     private static string Redact(string value)
     {
-        // Redact bearer authorisation parameters and credential assignments, including
-        // common secret names embedded in larger diagnostic text.
-        value = Regex.Replace(value, @"(?i)(authorization\s*[=:]\s*bearer\s+)[^\s,;]+", "$1[REDACTED]");
+        // Redact the credentials after any authorisation scheme (Bearer, Basic, ...) and credential
+        // assignments, including common secret names embedded in larger diagnostic text.
+        value = Regex.Replace(value, @"(?i)(authorization\s*[=:]\s*[a-z][\w-]*\s+)[^\s,;]+", "$1[REDACTED]");
         return Regex.Replace(
             value,
             @"(?i)(token|password|secret|private[_ -]?key|authorization)(\s*[=:]\s*)[^\s,;]+",

@@ -37,7 +37,8 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
         var tcpTimeout=false;var timer=Stopwatch.StartNew();
         await R("initial","summary","pending",0,null,(int)_totalTimeout.TotalMilliseconds);
         Task Collect(string stage,string result,long duration,int?status){tcpTimeout|=stage=="tcp"&&result=="timeout";return R("initial",stage,result,duration,status,(int)_stageTimeout.TotalMilliseconds);}
-        var available=await RunAsync(host,Collect,cancellationToken);
+        bool available;
+        try{available=await RunAsync(host,Collect,cancellationToken);}catch(OperationCanceledException)when(cancellationToken.IsCancellationRequested){available=false;}
         await R("initial","summary",cancellationToken.IsCancellationRequested?"cancelled":available?"available":"failed",timer.ElapsedMilliseconds,null,(int)_totalTimeout.TotalMilliseconds);
         if(available||!tcpTimeout||cancellationToken.IsCancellationRequested)return;
         timer.Restart();await R("warm-retry","warmup","pending",0,null,(int)WarmupDelay.TotalMilliseconds);
@@ -46,7 +47,7 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
         await R("warm-retry","warmup","completed",timer.ElapsedMilliseconds,null,(int)WarmupDelay.TotalMilliseconds);
         timer.Restart();await R("warm-retry","summary","pending",0,null,(int)WarmTotalTimeout.TotalMilliseconds);
         Task CollectWarm(string stage,string result,long duration,int?status)=>R("warm-retry",stage,result,duration,status,(int)(stage=="tcp"?WarmTcpTimeout:_stageTimeout).TotalMilliseconds);
-        available=await RunAttemptAsync(host,CollectWarm,WarmTcpTimeout,WarmTotalTimeout,cancellationToken);
+        try{available=await RunAttemptAsync(host,CollectWarm,WarmTcpTimeout,WarmTotalTimeout,cancellationToken);}catch(OperationCanceledException)when(cancellationToken.IsCancellationRequested){available=false;}
         await R("warm-retry","summary",cancellationToken.IsCancellationRequested?"cancelled":available?"available":"failed",timer.ElapsedMilliseconds,null,(int)WarmTotalTimeout.TotalMilliseconds);
     }
     private async Task<bool> RunAttemptAsync(string host,Func<string,string,long,int?,Task> report,TimeSpan tcpTimeout,TimeSpan totalTimeout,CancellationToken cancellationToken)
@@ -62,25 +63,32 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
             catch(Exception error) when(!cancellationToken.IsCancellationRequested&&!total.Token.IsCancellationRequested)
             {await ReportAsync(report,"os-resolver",error is TimeoutException or OperationCanceledException?"timeout":"failed",timer.ElapsedMilliseconds);return false;}
             await ReportAsync(report,"os-resolver",addresses.Length==0?"failed":"completed",timer.ElapsedMilliseconds);if(addresses.Length==0)return false;
-            if(!addresses.Any(IsSyntheticIpv4))return false;
+            var address=addresses.FirstOrDefault(IsSyntheticIpv4);if(address is null)return false;
             timer.Restart();
             Stream tcp;
-            try{tcp=await OpenStreamAsync(token=>_connect(addresses[0],token),total.Token,tcpTimeout);}
+            try{tcp=await OpenStreamAsync(token=>_connect(address,token),total.Token,tcpTimeout);}
             catch(Exception error) when(!cancellationToken.IsCancellationRequested&&!total.Token.IsCancellationRequested)
             {await ReportAsync(report,"tcp",error is TimeoutException or OperationCanceledException?"timeout":"failed",timer.ElapsedMilliseconds);return false;}
             await ReportAsync(report,"tcp","completed",timer.ElapsedMilliseconds);
             using(tcp)
             {
-                timer.Restart();using var tls=await OpenStreamAsync(token=>_tls(tcp,host,token),total.Token);
+                timer.Restart();Stream opened;
+                try{opened=await OpenStreamAsync(token=>_tls(tcp,host,token),total.Token);}
+                catch(Exception error) when(!cancellationToken.IsCancellationRequested&&!total.Token.IsCancellationRequested)
+                {await ReportAsync(report,"tls",error is TimeoutException or OperationCanceledException?"timeout":"failed",timer.ElapsedMilliseconds);return false;}
+                using var tls=opened;
                 await ReportAsync(report,"tls","completed",timer.ElapsedMilliseconds);timer.Restart();
-                var status=await _head(tls,host,total.Token).WaitAsync(_stageTimeout,total.Token);
+                int status;
+                try{status=await _head(tls,host,total.Token).WaitAsync(_stageTimeout,total.Token);}
+                catch(Exception error) when(!cancellationToken.IsCancellationRequested&&!total.Token.IsCancellationRequested)
+                {await ReportAsync(report,"http-head",error is TimeoutException or OperationCanceledException?"timeout":"failed",timer.ElapsedMilliseconds);return false;}
                 var http=status>=200&&status<300?"response":"invalid-response";
                 await ReportAsync(report,"http-head",http,timer.ElapsedMilliseconds,status);
                 using var routeStage=CancellationTokenSource.CreateLinkedTokenSource(total.Token);
                 routeStage.CancelAfter(_stageTimeout);
                 timer.Restart();
                 string route;
-                try{route=await RouteInspector(addresses[0],routeStage.Token).WaitAsync(_stageTimeout,total.Token);}
+                try{route=await RouteInspector(address,routeStage.Token).WaitAsync(_stageTimeout,total.Token);}
                 catch(Exception error) when(!cancellationToken.IsCancellationRequested&&!total.Token.IsCancellationRequested)
                 {route=error is TimeoutException or OperationCanceledException?"timeout":"unavailable";}
                 await ReportAsync(report,"fakeip-route",route,timer.ElapsedMilliseconds);

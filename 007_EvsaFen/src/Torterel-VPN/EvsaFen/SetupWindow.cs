@@ -245,7 +245,7 @@ internal sealed class SetupWindow : Form
     private void BrowseClicked(object? sender, EventArgs e)
     {
         var current = _installPath.Text.Trim();
-        var selectedPath = Directory.Exists(current) ? current : Path.GetDirectoryName(current) ?? GetDefaultInstallationRoot();
+        var selectedPath = Directory.Exists(current) ? current : current.Length > 0 && Path.GetDirectoryName(current) is { Length: > 0 } parentPath ? parentPath : GetDefaultInstallationRoot();
         while (!Directory.Exists(selectedPath))
         {
             var parent = Directory.GetParent(selectedPath);
@@ -549,7 +549,8 @@ internal sealed class SetupWindow : Form
 
     private static Installation InstallPayload(IProgress<InstallProgress> progress, string installationRoot)
     {
-        var extractionRoot = Path.Combine(Path.GetTempPath(), "cymetor-vpn-setup-" + Guid.NewGuid().ToString("N"));
+        // Staged beside the installation folder, on its volume, so that the final folder moves are renames.
+        var extractionRoot = Path.Combine(Path.GetDirectoryName(installationRoot)!, "cymetor-vpn-setup-" + Guid.NewGuid().ToString("N"));
         foreach (var processName in new[] { Path.GetFileNameWithoutExtension(AppExecutableName), "MiroTia.App" })
         {
             var processes = Process.GetProcessesByName(processName);

@@ -57,9 +57,9 @@ public sealed class SupportChatPage : ContentPage
         base.OnAppearing();
         _close.IsVisible = IsStaff;
         _status.Text = IsStaff ? $"Пользователь {_conversation.PublicUserId}" : "Обычно отвечаем в течение часа.";
-        await RefreshMessagesAsync();
         _timer ??= CreateTimer();
         _timer.Start();
+        await RefreshMessagesAsync();
     }
 
     protected override void OnDisappearing()

@@ -37,9 +37,9 @@ public sealed class SupportInboxPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await ReloadAsync();
         _timer ??= CreateTimer();
         _timer.Start();
+        await ReloadAsync();
     }
 
     protected override void OnDisappearing()

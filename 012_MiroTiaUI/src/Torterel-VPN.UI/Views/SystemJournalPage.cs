@@ -15,6 +15,7 @@ public sealed class SystemJournalPage : ContentPage
     private readonly VerticalStackLayout _items = new() { Spacing = 4 };
     private readonly Entry _search = new() { Placeholder = "Поиск по журналу" };
     private readonly IAppDiagnostics _journal;
+    private int _reload;
 
     public SystemJournalPage(IAppDiagnostics journal)
     {
@@ -87,8 +88,15 @@ public sealed class SystemJournalPage : ContentPage
 
     private async Task ReloadAsync()
     {
+        // Only the newest search is shown, and the list is cleared once its results are in.
+        var reload = ++_reload;
+        var entries = await _journal.SearchAsync(_search.Text, null, 300);
+        if (reload != _reload)
+        {
+            return;
+        }
         _items.Children.Clear();
-        foreach (var entry in await _journal.SearchAsync(_search.Text, null, 300))
+        foreach (var entry in entries)
         {
             Grid headerGrid = new()
             {

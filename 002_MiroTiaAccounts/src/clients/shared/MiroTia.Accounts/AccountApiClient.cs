@@ -202,7 +202,7 @@ public sealed class AccountApiClient(HttpClient httpClient) : IAccountApiClient
                         }
                     }
                 }
-                catch (JsonException)
+                catch (Exception exception) when (exception is JsonException or InvalidOperationException)
                 {
                 }
             }

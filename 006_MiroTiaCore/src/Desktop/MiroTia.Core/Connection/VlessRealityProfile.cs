@@ -57,7 +57,7 @@ public sealed record VlessRealityProfile(
         {
             throw new FormatException("В профиле отсутствует корректный публичный ключ REALITY.");
         }
-        if (shortId.Length > 8 || (shortId.Length > 0 && !HasHexChars(shortId)))
+        if (shortId.Length > 16 || (shortId.Length > 0 && !HasHexChars(shortId)))
         {
             throw new FormatException("В профиле указан некорректный short ID.");
         }

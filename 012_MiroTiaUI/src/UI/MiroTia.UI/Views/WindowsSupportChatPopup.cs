@@ -153,6 +153,10 @@ public sealed class WindowsSupportChatPopup : Microsoft.Maui.Controls.Border
             this.ScaleTo(1, 240, Easing.CubicOut),
             this.TranslateTo(0, 0, 240, Easing.CubicOut));
         await LoadAsync();
+        if (!IsOpen)
+        {
+            return;
+        }
         _timer ??= CreateTimer();
         _timer.Start();
     }

@@ -90,9 +90,9 @@ public sealed class WindowsAdminPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await LoadAsync();
         _timer ??= CreateTimer();
         _timer.Start();
+        await LoadAsync();
     }
 
     protected override void OnDisappearing()
