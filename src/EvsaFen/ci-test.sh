@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds the setup wizard and the uninstaller (net48, through the test project) and runs their tests under Mono; the uninstaller's windows need Xvfb.
 set -euo pipefail
-cd "$(dirname "$0")/.."
+cd "$(dirname "$0")/../.."
 packages="mono-runtime mono-devel libmono-system-windows-forms4.0-cil libmono-microsoft-csharp4.0-cil
   libmono-system-io-compression4.0-cil libmono-system-xml-linq4.0-cil xvfb xauth"
 if ! dpkg -s $packages >/dev/null 2>&1; then
