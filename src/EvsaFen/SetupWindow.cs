@@ -643,28 +643,28 @@ internal sealed class SetupWindow : Form
         }
     }
 
-    private static void ReplaceInstallation(string extractionRoot, string installationRoot)
+    private static void ReplaceInstallation(string stagingDirectory, string installationRoot)
     {
         var parent = Path.GetDirectoryName(installationRoot) ?? throw new InvalidOperationException("Не удалось определить папку установки Torterel VPN.");
-        var rollbackProbe = Path.Combine(parent, AppDisplayName + ".backup-" + Guid.NewGuid().ToString("N"));
+        var backupRoot = Path.Combine(parent, AppDisplayName + ".backup-" + Guid.NewGuid().ToString("N"));
         var originalMoved = false;
         try
         {
             if (Directory.Exists(installationRoot))
             {
-                Directory.Move(installationRoot, rollbackProbe);
+                Directory.Move(installationRoot, backupRoot);
                 originalMoved = true;
             }
-            Directory.Move(extractionRoot, installationRoot);
+            Directory.Move(stagingDirectory, installationRoot);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             // Restore the folder instead of leaving Torterel VPN outside its installation root.
             try
             {
-                if (!Directory.Exists(installationRoot) && originalMoved && Directory.Exists(rollbackProbe))
+                if (!Directory.Exists(installationRoot) && originalMoved && Directory.Exists(backupRoot))
             {
-                Directory.Move(rollbackProbe, installationRoot);
+                Directory.Move(backupRoot, installationRoot);
             }
         }
             catch (Exception restoreException)
@@ -680,9 +680,9 @@ internal sealed class SetupWindow : Form
         }
         catch
         {
-            if (!Directory.Exists(installationRoot) && originalMoved && Directory.Exists(rollbackProbe))
+            if (!Directory.Exists(installationRoot) && originalMoved && Directory.Exists(backupRoot))
             {
-                Directory.Move(rollbackProbe, installationRoot);
+                Directory.Move(backupRoot, installationRoot);
             }
             throw;
         }
@@ -691,7 +691,7 @@ internal sealed class SetupWindow : Form
         {
             try
             {
-                DeleteInstallationDirectory(rollbackProbe);
+                DeleteInstallationDirectory(backupRoot);
             }
             catch
             {
@@ -748,15 +748,14 @@ internal sealed class SetupWindow : Form
         var shell = Activator.CreateInstance(shellType) ?? throw new InvalidOperationException("Не удалось открыть средство создания ярлыков.");
         try
         {
-            var shortcut = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, [shortcutPath]);
-            dynamic dynamicShortcut = shortcut!;
-            dynamicShortcut.TargetPath = targetPath;
-            dynamicShortcut.Arguments = arguments ?? string.Empty;
-            dynamicShortcut.WorkingDirectory = workingDirectory;
-            dynamicShortcut.Description = "Torterel VPN";
-            dynamicShortcut.IconLocation = iconPath + ",0";
-            dynamicShortcut.Save();
-            Marshal.FinalReleaseComObject(dynamicShortcut);
+            dynamic shortcut = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, [shortcutPath])!;
+            shortcut.TargetPath = targetPath;
+            shortcut.Arguments = arguments ?? string.Empty;
+            shortcut.WorkingDirectory = workingDirectory;
+            shortcut.Description = "Torterel VPN";
+            shortcut.IconLocation = iconPath + ",0";
+            shortcut.Save();
+            Marshal.FinalReleaseComObject(shortcut);
         }
         finally
         {
@@ -851,7 +850,7 @@ internal sealed class SetupWindow : Form
         return Path.Combine(programFiles, AppDisplayName, "AmneziaWG");
     }
 
-    private static void InstallAmneziaWgRuntime(string stagingDirectory, IProgress<InstallProgress> progress)
+    private static void InstallAmneziaWgRuntime(string extractionRoot, IProgress<InstallProgress> progress)
     {
         progress.Report(new InstallProgress(52, "Установка VPN-туннеля AmneziaWG…"));
         var runtimeDirectory = GetAmneziaWgRuntimeDirectory();
@@ -876,7 +875,7 @@ internal sealed class SetupWindow : Form
                 continue;
             }
 
-            var temporaryDestination = Path.Combine(stagingDirectory, file.InstallName);
+            var temporaryDestination = Path.Combine(extractionRoot, file.InstallName);
             using (var source = Assembly.GetExecutingAssembly().GetManifestResourceStream(file.Resource)
                 ?? throw new InvalidOperationException("В установщике отсутствует компонент VPN-туннеля AmneziaWG."))
             using (var target = new FileStream(temporaryDestination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
