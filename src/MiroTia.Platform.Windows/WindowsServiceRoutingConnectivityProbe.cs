@@ -33,22 +33,22 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
     internal Task<bool> RunAsync(string host,Func<string,string,long,int?,Task> report,CancellationToken cancellationToken)=>RunAttemptAsync(host,report,_stageTimeout,_totalTimeout,cancellationToken);
     internal async Task RunWithWarmupRetryAsync(string host,Func<string,string,string,long,int?,int,Task> report,CancellationToken cancellationToken)
     {
-        async Task R(string attempt,string stage,string result,long duration,int?status,int deadline){try{await report(attempt,stage,result,duration,status,deadline);}catch(Exception){}}
+        async Task ReportAttemptAsync(string attempt,string stage,string result,long duration,int?status,int deadline){try{await report(attempt,stage,result,duration,status,deadline);}catch(Exception){}}
         var tcpTimeout=false;var timer=Stopwatch.StartNew();
-        await R("initial","summary","pending",0,null,(int)_totalTimeout.TotalMilliseconds);
-        Task Collect(string stage,string result,long duration,int?status){tcpTimeout|=stage=="tcp"&&result=="timeout";return R("initial",stage,result,duration,status,(int)_stageTimeout.TotalMilliseconds);}
+        await ReportAttemptAsync("initial","summary","pending",0,null,(int)_totalTimeout.TotalMilliseconds);
+        Task Collect(string stage,string result,long duration,int?status){tcpTimeout|=stage=="tcp"&&result=="timeout";return ReportAttemptAsync("initial",stage,result,duration,status,(int)_stageTimeout.TotalMilliseconds);}
         bool available;
         try{available=await RunAsync(host,Collect,cancellationToken);}catch(OperationCanceledException)when(cancellationToken.IsCancellationRequested){available=false;}
-        await R("initial","summary",cancellationToken.IsCancellationRequested?"cancelled":available?"available":"failed",timer.ElapsedMilliseconds,null,(int)_totalTimeout.TotalMilliseconds);
+        await ReportAttemptAsync("initial","summary",cancellationToken.IsCancellationRequested?"cancelled":available?"available":"failed",timer.ElapsedMilliseconds,null,(int)_totalTimeout.TotalMilliseconds);
         if(available||!tcpTimeout||cancellationToken.IsCancellationRequested)return;
-        timer.Restart();await R("warm-retry","warmup","pending",0,null,(int)WarmupDelay.TotalMilliseconds);
+        timer.Restart();await ReportAttemptAsync("warm-retry","warmup","pending",0,null,(int)WarmupDelay.TotalMilliseconds);
         try{await Warmup(WarmupDelay,cancellationToken).WaitAsync(WarmupDelay+TimeSpan.FromSeconds(1),cancellationToken);
-        }catch(Exception){await R("warm-retry","warmup",cancellationToken.IsCancellationRequested?"cancelled":"unavailable",timer.ElapsedMilliseconds,null,(int)WarmupDelay.TotalMilliseconds);return;}
-        await R("warm-retry","warmup","completed",timer.ElapsedMilliseconds,null,(int)WarmupDelay.TotalMilliseconds);
-        timer.Restart();await R("warm-retry","summary","pending",0,null,(int)WarmTotalTimeout.TotalMilliseconds);
-        Task CollectWarm(string stage,string result,long duration,int?status)=>R("warm-retry",stage,result,duration,status,(int)(stage=="tcp"?WarmTcpTimeout:_stageTimeout).TotalMilliseconds);
+        }catch(Exception){await ReportAttemptAsync("warm-retry","warmup",cancellationToken.IsCancellationRequested?"cancelled":"unavailable",timer.ElapsedMilliseconds,null,(int)WarmupDelay.TotalMilliseconds);return;}
+        await ReportAttemptAsync("warm-retry","warmup","completed",timer.ElapsedMilliseconds,null,(int)WarmupDelay.TotalMilliseconds);
+        timer.Restart();await ReportAttemptAsync("warm-retry","summary","pending",0,null,(int)WarmTotalTimeout.TotalMilliseconds);
+        Task CollectWarm(string stage,string result,long duration,int?status)=>ReportAttemptAsync("warm-retry",stage,result,duration,status,(int)(stage=="tcp"?WarmTcpTimeout:_stageTimeout).TotalMilliseconds);
         try{available=await RunAttemptAsync(host,CollectWarm,WarmTcpTimeout,WarmTotalTimeout,cancellationToken);}catch(OperationCanceledException)when(cancellationToken.IsCancellationRequested){available=false;}
-        await R("warm-retry","summary",cancellationToken.IsCancellationRequested?"cancelled":available?"available":"failed",timer.ElapsedMilliseconds,null,(int)WarmTotalTimeout.TotalMilliseconds);
+        await ReportAttemptAsync("warm-retry","summary",cancellationToken.IsCancellationRequested?"cancelled":available?"available":"failed",timer.ElapsedMilliseconds,null,(int)WarmTotalTimeout.TotalMilliseconds);
     }
     private async Task<bool> RunAttemptAsync(string host,Func<string,string,long,int?,Task> report,TimeSpan tcpTimeout,TimeSpan totalTimeout,CancellationToken cancellationToken)
     {
@@ -164,15 +164,15 @@ internal sealed class WindowsServiceRoutingConnectivityProbe
             length+=read;
             while(offset<length)
             {
-                var hasTerminator=header.AsSpan(offset,length-offset).IndexOf("\r\n\r\n"u8);
-                if(hasTerminator<0)break;
-                var statusLineEnd=header.AsSpan(offset,hasTerminator).IndexOf("\r\n"u8);
-                var statusLine=Encoding.ASCII.GetString(header,offset,statusLineEnd<0?hasTerminator:statusLineEnd);
+                var headerEnd=header.AsSpan(offset,length-offset).IndexOf("\r\n\r\n"u8);
+                if(headerEnd<0)break;
+                var statusLineEnd=header.AsSpan(offset,headerEnd).IndexOf("\r\n"u8);
+                var statusLine=Encoding.ASCII.GetString(header,offset,statusLineEnd<0?headerEnd:statusLineEnd);
                 var fields=statusLine.Split(' ',3);
                 if(fields.Length<2||fields[0]is not("HTTP/1.0"or"HTTP/1.1")||fields[1].Length!=3||!int.TryParse(fields[1],System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var status)||status<100||status>599)throw new FormatException("Invalid HTTP response.");
                 if(status>=200)return status;
                 if(status==101)throw new FormatException("Unexpected protocol upgrade.");
-                offset+=hasTerminator+4;
+                offset+=headerEnd+4;
             }
         }
         throw new FormatException("HTTP headers exceed the probe limit.");

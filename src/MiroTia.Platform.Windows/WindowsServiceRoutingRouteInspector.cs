@@ -42,7 +42,7 @@ internal static class WindowsServiceRoutingRouteInspector
     {
         foreach(var network in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if(!string.Equals(network.Name,"CymetorServices",StringComparison.OrdinalIgnoreCase)||network.OperationalStatus!=OperationalStatus.Up)continue;
+            if(!string.Equals(network.Name,WindowsTunnelConfiguration.TunAdapterName,StringComparison.OrdinalIgnoreCase)||network.OperationalStatus!=OperationalStatus.Up)continue;
             var properties=network.GetIPProperties().GetIPv4Properties();
             if(properties!=null)return checked((uint)properties.Index);
         }

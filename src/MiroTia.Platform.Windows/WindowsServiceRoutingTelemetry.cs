@@ -321,7 +321,7 @@ internal sealed class WindowsServiceRoutingTelemetry
     {
         foreach (var item in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (!string.Equals(item.Name, "CymetorServices", StringComparison.OrdinalIgnoreCase)) continue;
+            if (!string.Equals(item.Name, WindowsTunnelConfiguration.TunAdapterName, StringComparison.OrdinalIgnoreCase)) continue;
             if (item.OperationalStatus != OperationalStatus.Up) return null;
             var stats = item.GetIPv4Statistics();
             return new ServiceTunCounters(item.Id, stats.BytesReceived, stats.BytesSent,
