@@ -191,16 +191,7 @@ public sealed partial class MainPage : ContentPage
         internal void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs args)
         {
             string? propertyName = args.PropertyName;
-            bool relevant;
             if (propertyName == "Status" || propertyName == "ConnectionVisualState" || propertyName == "StatusText" || propertyName == "ConnectionDurationText" || propertyName == "IsFullTunnelForced")
-            {
-                relevant = true;
-            }
-            else
-            {
-                relevant = false;
-            }
-            if (relevant)
             {
                 page.Dispatcher.Dispatch(UpdateConnectionCard);
             }
@@ -336,9 +327,7 @@ public sealed partial class MainPage : ContentPage
                 if (value)
                 {
                     VisualElement? container = optionsHost.Parent as VisualElement;
-                    (double, double) position = MainPage.WindowsPositionIn(routeSurface, container);
-                    double left = position.Item1;
-                    double top = position.Item2;
+                    var (left, top) = WindowsPositionIn(routeSurface, container);
                     optionsHost.WidthRequest = ((routeSurface.Width > 0.0) ? routeSurface.Width : 320.0);
                     optionsHost.Margin = new Thickness(left, top + routeSurface.Height + 8.0, 0.0, 0.0);
                     optionsHost.Scale = 0.92;

@@ -311,16 +311,10 @@ public sealed partial class MainPage : ContentPage
         };
         BoxView optionsDismiss = new BoxView { Color = Colors.Transparent, IsVisible = false };
         _windowsRoutePopover = (optionsDismiss, optionsHost);
-        string preferredId = "";
-        string lastRouteName = "";
-        bool expanded = false;
-        bool animating = false;
-        var pings = new Dictionary<string, long?>();
-        bool pinging = false;
         RouteSelectorContext selector = _windowsRouteSelector = new()
         {
-            pings = pings, pinging = pinging, preferredId = preferredId, flagContainer = flagContainer, routeName = routeName,
-            routeDetails = routeDetails, lastRouteName = lastRouteName, animating = animating, expanded = expanded,
+            pings = new Dictionary<string, long?>(), pinging = false, preferredId = "", flagContainer = flagContainer, routeName = routeName,
+            routeDetails = routeDetails, lastRouteName = "", animating = false, expanded = false,
             optionsHost = optionsHost, routeSurface = routeSurface, optionsDismiss = optionsDismiss, routeChevron = routeChevron,
             optionsList = optionsList, settingsStore = settingsStore!, page = this, services = services
         };
@@ -335,24 +329,23 @@ public sealed partial class MainPage : ContentPage
         optionsDismiss.GestureRecognizers.Add(dismissTap);
         Appearing += selector.Show;
 
-        Button gameLink = WindowsActionButton("Автоматический подбор · Подробнее →", async () =>
+        Button automaticSelectionLink = WindowsActionButton("Автоматический подбор · Подробнее →", async () =>
             await WindowsMessageAsync("Автоматический подбор", "Интерфейс меняет только эту настройку. Взвешивание задержки, доступности и результатов будет добавлено в движок маршрутизации.", services));
         Label info = WindowsLabel("\uE72E", 13, WindowsMuted, fontFamily: "Segoe MDL2 Assets");
         Label infoText = WindowsLabel("Сервисы и игры настраиваются отдельно от основного маршрута.", 10, WindowsMuted);
         infoText.LineBreakMode = LineBreakMode.WordWrap;
-        Grid gameRoute = new()
+        Grid routesNote = new()
         {
             ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
             ColumnSpacing = 7
         };
-        gameRoute.Add(info, 0, 0);
-        gameRoute.Add(infoText, 1, 0);
-        Border actions = routeSurface;
+        routesNote.Add(info, 0, 0);
+        routesNote.Add(infoText, 1, 0);
 
         VerticalStackLayout body = new()
         {
             Spacing = 11,
-            Children = { title, summary, actions, gameLink, gameRoute }
+            Children = { title, summary, routeSurface, automaticSelectionLink, routesNote }
         };
         Border card = CreateWindowsCard(body, new Thickness(17, 16));
         if (settingsStore is not null)
@@ -381,19 +374,19 @@ public sealed partial class MainPage : ContentPage
 
     private Border BuildWindowsShortcutsCard(IServiceProvider services)
     {
-        Button services100 = WindowsActionButton("Открыть  →", () =>
+        Button servicesButton = WindowsActionButton("Открыть  →", () =>
         {
             ShowWindowsSection(WindowsSection.Services, services);
             return Task.CompletedTask;
         });
-        Button games100 = WindowsActionButton("GameBooster  →", () =>
+        Button gamesButton = WindowsActionButton("GameBooster  →", () =>
         {
             ShowWindowsSection(WindowsSection.Games, services);
             return Task.CompletedTask;
         });
 
-        Grid serviceRow = BuildWindowsShortcutRow("Маршруты сервисов", "YouTube, OpenAI и другие приложения", services100);
-        Grid gameRow = BuildWindowsShortcutRow("Игровые серверы", "KCD:MP и VALORANT", games100);
+        Grid serviceRow = BuildWindowsShortcutRow("Маршруты сервисов", "YouTube, OpenAI и другие приложения", servicesButton);
+        Grid gameRow = BuildWindowsShortcutRow("Игровые серверы", "KCD:MP и VALORANT", gamesButton);
         BoxView divider = new() { HeightRequest = 1, BackgroundColor = WindowsLine, Margin = new Thickness(0, 1) };
         HorizontalStackLayout pages = new() { Spacing = 8 };
         AddNavigation(pages, "Подписка", () => services.GetRequiredService<SubscriptionPage>());

@@ -190,8 +190,6 @@ public sealed partial class MainPage : ContentPage
         private View BuildGameTiles(IReadOnlyList<VpnRoutableService> catalog)
         {
             var grid = _tileGrid = new Grid { ColumnSpacing = 12, RowSpacing = 12, Padding = new Thickness(0, 6, 0, 0) };
-            var tiles = new List<Border>();
-            var columns = 0;
             grid.SizeChanged += Relayout;
             for (var index = 0; index < catalog.Count; index++)
             {
@@ -232,7 +230,6 @@ public sealed partial class MainPage : ContentPage
                 };
                 tile.AutomationId = "ServiceCard_" + service.Id;
                 if (!string.IsNullOrWhiteSpace(service.CoverageNote)) ToolTipProperties.SetText(tile, service.CoverageNote);
-                tiles.Add(tile);
                 grid.Add(tile);
             }
             Relayout(4);

@@ -8,7 +8,7 @@ sealed partial class WindowsRoutesPanel : ContentView
 {
  static Border CreateGameTile(string serviceId,View content)
  {
-  var accent=Color.FromArgb(GameAccents.TryGetValue(serviceId,out var hex)?hex:"#16E49A");
+  var accent=GameAccents.TryGetValue(serviceId,out var hex)?Color.FromArgb(hex):WindowsGreen;
   var art=new Microsoft.Maui.Controls.Image {Aspect=Aspect.AspectFill,Opacity=0,InputTransparent=true};
   var moodFade=new BoxView {InputTransparent=true,IsVisible=false,
    Background=new LinearGradientBrush(new GradientStopCollection{

@@ -205,7 +205,7 @@ public sealed partial class MainPage : ContentPage
             Stroke = WindowsLine,
             StrokeThickness = 1,
             StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 10 },
-            BackgroundColor = Color.FromArgb("#0A1B2D"),
+            BackgroundColor = WindowsSurface,
             Content = stack
         };
     }
@@ -244,8 +244,8 @@ public sealed partial class MainPage : ContentPage
                 var node = Nodes[i];
                 var dx = MathF.Sin(_phase + i * .83f) * 12;
                 var dy = MathF.Cos(_phase * .72f + i * .61f) * 9;
-                positions[i] = new PointF(dirtyRect.X + node.Item1 * dirtyRect.Width + dx,
-                    dirtyRect.Y + node.Item2 * dirtyRect.Height + dy);
+                positions[i] = new PointF(dirtyRect.X + node.X * dirtyRect.Width + dx,
+                    dirtyRect.Y + node.Y * dirtyRect.Height + dy);
             }
             canvas.StrokeSize = 1;
             canvas.StrokeColor = Color.FromArgb("#17316472");
@@ -289,7 +289,7 @@ public sealed partial class MainPage : ContentPage
     /// но не квадратом-требующей иконкой, а плиткой с аккуратным внутренним отступом.</summary>
     static Border WindowsAppIcon(string serviceId, double size)
     {
-        var border = new Border
+        return new Border
         {
             WidthRequest = size, HeightRequest = size,
             Padding = 6, StrokeThickness = 1,
@@ -305,7 +305,6 @@ public sealed partial class MainPage : ContentPage
                 VerticalOptions = LayoutOptions.Center
             }
         };
-        return border;
     }
 
     /// <summary>Карточка панели с тонкой границей и закруглением.</summary>

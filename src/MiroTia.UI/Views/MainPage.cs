@@ -37,7 +37,7 @@ public sealed partial class MainPage : ContentPage
 
     private static Path CreateSupportGlyph()
     {
-        Path glyph = new()
+        return new Path
         {
             Data = (Geometry)new PathGeometryConverter().ConvertFromInvariantString(
                 "M29 6 H41 A2 2 0 0 1 43 8 V25 A2 2 0 0 1 41 27 H29 A2 2 0 0 1 27 25 V8 A2 2 0 0 1 29 6 Z M31 12 H39 M31 17 H39 M31 22 H36 M10 10 L15 15 L11.8 18.2 A19 19 0 0 0 20.8 27.2 L24 24 L29 29 L26.5 31.5 A4 4 0 0 1 22.1 32.3 A27 27 0 0 1 10.7 21.7 A4 4 0 0 1 11.5 17.3 L14 14 L10 10 Z"),
@@ -53,7 +53,6 @@ public sealed partial class MainPage : ContentPage
             VerticalOptions = LayoutOptions.Center,
             InputTransparent = true
         };
-        return glyph;
     }
 
     private async Task OpenSupportAsync(IServiceProvider services)
@@ -279,13 +278,11 @@ public sealed partial class MainPage : ContentPage
             () => Navigation.PushAsync(services.GetRequiredService<AccountPage>()));
         root.Add(_windowsSupportChat);
 
-        (BoxView dismiss, Border popover) popoverLayers = _windowsRoutePopover;
-        BoxView? popoverDismiss = popoverLayers.dismiss;
-        Border? popover = popoverLayers.popover;
+        var (popoverDismiss, popover) = _windowsRoutePopover;
         if (popoverDismiss != null)
         {
             root.Add(popoverDismiss);
-            root.Add(popover!);
+            root.Add(popover);
         }
         root.Add(BuildWindowsSupportButton(services));
 

@@ -21,8 +21,8 @@ public sealed class RequiredUpdatePage : ContentPage
         _journal = journal;
         Title = "Обновление обязательно";
         AppThemePreferences.ApplyPageBackground(this);
-        var portrait = new Label { Text = "V", FontSize = 23, FontAttributes = FontAttributes.Bold, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center, TextColor = Color.FromArgb("#0B1715") };
-        var mark = new Border { WidthRequest = 54, HeightRequest = 54, StrokeThickness = 0, BackgroundColor = Color.FromArgb("#68E2BF"), StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 18 }, Content = portrait, HorizontalOptions = LayoutOptions.Center };
+        var markLetter = new Label { Text = "V", FontSize = 23, FontAttributes = FontAttributes.Bold, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center, TextColor = Color.FromArgb("#0B1715") };
+        var mark = new Border { WidthRequest = 54, HeightRequest = 54, StrokeThickness = 0, BackgroundColor = Color.FromArgb("#68E2BF"), StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 18 }, Content = markLetter, HorizontalOptions = LayoutOptions.Center };
         var title = new Label { Text = "Нужно обновить приложение", FontSize = 25, FontAttributes = FontAttributes.Bold, HorizontalTextAlignment = TextAlignment.Center };
         var message = new Label { Text = "Эта версия больше не может подключаться. Установите новую версию Torterel VPN, чтобы продолжить.", FontSize = 14, HorizontalTextAlignment = TextAlignment.Center, LineHeight = 1.45 };
         AppThemePreferences.ApplyPrimaryText(title);

@@ -128,8 +128,8 @@ public class SettingsPage : ContentPage
         previousTheme.Clicked += async (_, _) => await FlipThemeAsync(false);
         nextTheme.Clicked += async (_, _) => await FlipThemeAsync(true);
         var themesContent = new VerticalStackLayout { Spacing = 7, Children = { themePreviewCard, themeIndexLabel, themeStatus } };
-        var privacyButton = new Button { Text = "Открыть лицензии компонентов", HeightRequest = 46 };
-        privacyButton.Clicked += async (_, _) =>
+        var licensesButton = new Button { Text = "Открыть лицензии компонентов", HeightRequest = 46 };
+        licensesButton.Clicked += async (_, _) =>
         {
             var shouldOpen = await DisplayAlertAsync("Открытый компонент", "Android-клиент включает sing-box libbox 1.14.3, а Windows-сборка использует sing-box 1.14.3 для выборочной маршрутизации сервисов по доменам и выбранному UDP-endpoint KCD:MP. Компоненты распространяются по лицензии GPL-3.0. Полный текст GPL и уведомление приложены к приложению и указаны на странице загрузок.", "Открыть исходный код", "Закрыть");
             if (shouldOpen)
@@ -321,10 +321,10 @@ public class SettingsPage : ContentPage
                 }
 
                 var top = view.Y - scrollY;
-                var enterProgress = SettingsPage.EstimateOvershootProgressForTesting((top + view.Height) / view.Height);
-                var exitProgress = SettingsPage.EstimateOvershootProgressForTesting((viewportHeight - top) / view.Height);
+                var enterProgress = SettingsPage.EaseSectionVisibility((top + view.Height) / view.Height);
+                var exitProgress = SettingsPage.EaseSectionVisibility((viewportHeight - top) / view.Height);
                 view.Opacity = Math.Min(enterProgress, exitProgress);
-                view.Scale = 0.92 + 0.07999999999999996 * view.Opacity;
+                view.Scale = 0.92 + (1 - 0.92) * view.Opacity;
             }
         }
 
@@ -503,7 +503,7 @@ public class SettingsPage : ContentPage
                 CreateSection("О платформе",
                     new Label { Text = GetEngineDescription(profileStore is not null), FontSize = 12 },
                     new Label { Text = "Android: libbox 1.14.3 · GPL-3.0", FontSize = 12, IsVisible = System.OperatingSystem.IsAndroid() },
-                    privacyButton)
+                    licensesButton)
             };
 
         var pageContent = new VerticalStackLayout { Padding = new Thickness(20, 18, 20, 28), Spacing = 14 };
@@ -621,11 +621,11 @@ public class SettingsPage : ContentPage
     internal static string FingerprintForTesting(VpnServiceRoutingPolicy policy)
         => VpnServiceRoutingPolicyFingerprint.ComputeDraft(policy);
 
-    internal static double EstimateOvershootProgressForTesting(double progress)
+    internal static double EaseSectionVisibility(double progress)
     {
         var clamped = Math.Clamp(progress, 0.0, 1.0);
         var eased = clamped * clamped * (3.0 - 2.0 * clamped);
-        var exponent = Math.Log(Math.Clamp(0.30000000000000004, 0.001, 0.999)) / Math.Log(0.5);
+        var exponent = Math.Log(0.3) / Math.Log(0.5);
         return Math.Pow(eased, exponent);
     }
 }

@@ -21,7 +21,7 @@ public sealed class StartupUpdateGatePage : ContentPage
     // A release that was not installed (the person dismissed the installer, or Mark-of-the-Web turned
     // it back) would otherwise be downloaded anew at every start. One attempt per release every six hours is calm.
     private static readonly TimeSpan RetryInstallAfter = TimeSpan.FromHours(6);
-    private StartupOverlayWindow? _animation;
+    private StartupOverlayWindow? _overlay;
     private CancellationTokenSource? _download;
 
     public StartupUpdateGatePage(IAppNavigationService navigation, IAppDiagnostics journal, IAppUpdateWorkflow updates, IVpnEngine engine)
@@ -79,7 +79,7 @@ public sealed class StartupUpdateGatePage : ContentPage
     private async Task RunWindowsStartupAsync()
     {
         var overlay = new StartupOverlayWindow(Dispatcher);
-        _animation = overlay;
+        _overlay = overlay;
         overlay.SkipRequested += () => _download?.Cancel();
         overlay.SetStatus("Запускаем Torterel VPN…");
         overlay.Start();
@@ -126,8 +126,8 @@ public sealed class StartupUpdateGatePage : ContentPage
             return false;
         }
 
-        _animation!.SetStatus("Проверяем обновления…");
-        _animation.SetProgress(0.3f);
+        _overlay!.SetStatus("Проверяем обновления…");
+        _overlay.SetProgress(0.3f);
         AppUpdateRelease? release;
         using (var check = new CancellationTokenSource(CheckTimeout))
         {
@@ -156,9 +156,9 @@ public sealed class StartupUpdateGatePage : ContentPage
             return false;
 
         // Installing starts only after the download is complete and integrity-verified.
-        _animation.ShowSkip(false);
-        _animation.EndDownload();
-        _animation.SetStatus("Устанавливаем Torterel VPN " + release.Version + "…");
+        _overlay.ShowSkip(false);
+        _overlay.EndDownload();
+        _overlay.SetStatus("Устанавливаем Torterel VPN " + release.Version + "…");
         preferences.Set(LastAttemptVersionKey, release.Version);
         preferences.Set(LastAttemptTimeKey, DateTimeOffset.UtcNow.UtcTicks);
         await _updates.OpenInstallerAsync(release, packagePath);
@@ -186,10 +186,10 @@ public sealed class StartupUpdateGatePage : ContentPage
                 }
             }
         });
-        var animation = this._animation!;
-        animation.SetStatus("Скачиваем обновление " + release.Version + "…");
-        animation.SetDownloadProgress(0, null, 0);
-        animation.ShowSkip(true);
+        var overlay = this._overlay!;
+        overlay.SetStatus("Скачиваем обновление " + release.Version + "…");
+        overlay.SetDownloadProgress(0, null, 0);
+        overlay.ShowSkip(true);
         try
         {
             try
@@ -198,26 +198,26 @@ public sealed class StartupUpdateGatePage : ContentPage
                 {
                     lastBytesAt = DateTime.UtcNow;
                     double seconds = Math.Max(0.5, (DateTime.UtcNow - startedAt).TotalSeconds);
-                    animation.SetDownloadProgress(value.BytesReceived, value.TotalBytes, value.BytesReceived / seconds);
+                    overlay.SetDownloadProgress(value.BytesReceived, value.TotalBytes, value.BytesReceived / seconds);
                 });
                 return await _updates.DownloadAndVerifyAsync(release, progress, download.Token);
             }
             catch (OperationCanceledException)
             {
-                animation.EndDownload();
+                overlay.EndDownload();
                 await _journal.WriteAsync(AppLogLevel.Info, "Updates", "StartupUpdateDownloadStopped", "Download of " + release.Version + " was skipped or stalled; the next start tries again.");
                 return null;
             }
             catch
             {
-                animation.EndDownload();
+                overlay.EndDownload();
                 throw;
             }
         }
         finally
         {
             stallGuard.Cancel();
-            animation.ShowSkip(false);
+            overlay.ShowSkip(false);
             _download = null;
             await watchdog;
             stallGuard.Dispose();

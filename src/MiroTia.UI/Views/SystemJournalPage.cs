@@ -32,7 +32,7 @@ public sealed class SystemJournalPage : ContentPage
             try
             {
                 reportPath = await journal.ExportReportAsync();
-                var savedPath = await SaveOrShareFileAsync(reportPath, Path.GetFileName(reportPath), "Полный системный журнал Torterel VPN");
+                var savedPath = await SaveToReportsFolderAsync(reportPath, Path.GetFileName(reportPath), "Полный системный журнал Torterel VPN");
                 if (savedPath is not null)
                 {
                     await DisplayAlertAsync(
@@ -59,7 +59,7 @@ public sealed class SystemJournalPage : ContentPage
         check.Clicked += async (_, _) =>
         {
             var reports = await journal.CheckModulesAsync();
-            health.Text = string.Join(Environment.NewLine, reports.Select(y => $"{y.Module}: {y.Health} — {y.Description}"));
+            health.Text = string.Join(Environment.NewLine, reports.Select(report => $"{report.Module}: {report.Health} — {report.Description}"));
             health.IsVisible = true;
         };
 
@@ -166,7 +166,7 @@ public sealed class SystemJournalPage : ContentPage
                 {
                     await File.WriteAllTextAsync(temporaryPath, entry.ToFullText(), new System.Text.UTF8Encoding(true));
                     var entryFileName = $"torterel-{SafeFileName(entry.Event)}-{entry.Timestamp.ToLocalTime():yyyyMMdd-HHmmss}.txt";
-                    var savedPath = await SaveOrShareFileAsync(temporaryPath, entryFileName, "Запись журнала: " + entry.Event);
+                    var savedPath = await SaveToReportsFolderAsync(temporaryPath, entryFileName, "Запись журнала: " + entry.Event);
                     if (savedPath is not null)
                     {
                         await DisplayAlertAsync("Системный журнал", "Запись сохранена.\n\n" + savedPath, "ОК");
@@ -201,7 +201,7 @@ public sealed class SystemJournalPage : ContentPage
         }
     }
 
-    private Task<string?> SaveOrShareFileAsync(string sourcePath, string suggestedName, string title)
+    private Task<string?> SaveToReportsFolderAsync(string sourcePath, string suggestedName, string title)
     {
         var reportsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         if (string.IsNullOrWhiteSpace(reportsDirectory))
