@@ -26,8 +26,7 @@ internal sealed class AppSpeedTest(INetworkSpeedTest speedTest) : IAppSpeedTest
                 update.Connection is null ? null : ToView(update.Connection),
                 update.MaximumDownloadMbps)));
         var result = await speedTest.MeasureAsync("1.1.1.1", 5, domainProgress, cancellationToken);
-        var connection = result.Connection;
-        return new SpeedTestResultView(result.InternetReachable, result.DownloadMbps, ToView(connection), result.MaximumDownloadMbps);
+        return new SpeedTestResultView(result.InternetReachable, result.DownloadMbps, ToView(result.Connection), result.MaximumDownloadMbps);
     }
 
     private static NetworkMeasurementView ToView(NetworkMeasurement connection) =>
